@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// Empty. Exists only as a component to attach.
+/// </summary>
+public class MoonHaul : MonoBehaviour
+{
+}
