@@ -1,0 +1,75 @@
+// Plain stand-in for the Unity engine: PlayerPrefs, kept in a file so the next run reads them.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+
+namespace UnityEngine
+{
+    public static class PlayerPrefs
+    {
+        static Dictionary<string, string> values;
+        static string path = Path.Combine(AppContext.BaseDirectory, "PlayerPrefs.txt");
+
+        /// <summary>The file the prefs live in (set by the host).</summary>
+        internal static string FilePath
+        {
+            get => path;
+            set { path = value; values = null; }
+        }
+
+        static Dictionary<string, string> Values
+        {
+            get
+            {
+                if (values != null) return values;
+                values = new Dictionary<string, string>();
+                if (File.Exists(path))
+                    foreach (string line in File.ReadAllLines(path))
+                    {
+                        int tab = line.IndexOf('\t');
+                        if (tab > 0) values[line.Substring(0, tab)] = line.Substring(tab + 1);
+                    }
+                return values;
+            }
+        }
+
+        static void Put(string key, string value)
+        {
+            Values[key] = value;
+            Save();
+        }
+
+        public static void Save()
+        {
+            List<string> lines = new List<string>();
+            foreach (KeyValuePair<string, string> pair in Values) lines.Add(pair.Key + "\t" + pair.Value);
+            File.WriteAllLines(path, lines);
+        }
+
+        public static void SetFloat(string key, float value) => Put(key, value.ToString("R", CultureInfo.InvariantCulture));
+        public static void SetInt(string key, int value) => Put(key, value.ToString(CultureInfo.InvariantCulture));
+        public static void SetString(string key, string value) => Put(key, value);
+        public static bool HasKey(string key) => Values.ContainsKey(key);
+
+        public static float GetFloat(string key, float defaultValue = 0f)
+            => Values.TryGetValue(key, out string s) && float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out float v) ? v : defaultValue;
+
+        public static int GetInt(string key, int defaultValue = 0)
+            => Values.TryGetValue(key, out string s) && int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out int v) ? v : defaultValue;
+
+        public static string GetString(string key, string defaultValue = "")
+            => Values.TryGetValue(key, out string s) ? s : defaultValue;
+
+        public static void DeleteKey(string key)
+        {
+            if (Values.Remove(key)) Save();
+        }
+
+        public static void DeleteAll()
+        {
+            Values.Clear();
+            Save();
+        }
+    }
+}

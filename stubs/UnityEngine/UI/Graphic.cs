@@ -1,0 +1,34 @@
+// Plain stand-in for the Unity engine: uGUI Graphic and MaskableGraphic.
+namespace UnityEngine.EventSystems
+{
+    public abstract class UIBehaviour : MonoBehaviour
+    {
+        public virtual bool IsActive() => isActiveAndEnabled;
+    }
+}
+
+namespace UnityEngine.UI
+{
+    [RequireComponent(typeof(RectTransform))]
+    public abstract class Graphic : EventSystems.UIBehaviour
+    {
+        [SerializeField] protected Color m_Color = Color.white;
+        [SerializeField] protected bool m_RaycastTarget = true;
+        [SerializeField] protected Material m_Material;
+
+        public virtual Color color { get => m_Color; set => m_Color = value; }
+        public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
+        public virtual Material material { get => m_Material; set => m_Material = value; }
+        public RectTransform rectTransform => transform as RectTransform;
+        public Canvas canvas => GetComponentInParent<Canvas>();
+        public virtual void SetAllDirty() { }
+        public virtual void SetVerticesDirty() { }
+        public virtual void SetLayoutDirty() { }
+        public virtual void SetMaterialDirty() { }
+    }
+
+    public abstract class MaskableGraphic : Graphic
+    {
+        public bool maskable = true;
+    }
+}
