@@ -21,5 +21,6 @@ public class RuntimeStep : IBootStep
         Application.targetFrameRate = config.TargetFrameRate;
         Time.fixedDeltaTime = config.FixedTimestep;
         Time.maximumDeltaTime = config.MaximumDeltaTime;
+        if (config.ShowFpsOverlay) ctx.Root.AddComponent<FpsOverlay>();
     }
 }

@@ -1,5 +1,5 @@
 // Plain stand-in for the Unity engine: Debug (one line a message on standard output),
-// Application, QualitySettings and GUI.Label (kept as what this frame drew).
+// Application, QualitySettings, and GUI.Label (kept as what this frame drew).
 using System;
 using System.Collections.Generic;
 

@@ -141,6 +141,14 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive)
             => transform.Walk().Where(go => includeInactive || go.activeInHierarchy).SelectMany(go => go.GetComponents<T>()).ToArray();
 
+        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
+
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
+        {
+            results.Clear();
+            results.AddRange(GetComponentsInChildren<T>(includeInactive));
+        }
+
         public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
             => transform.Walk().Where(go => includeInactive || go.activeInHierarchy)
                 .SelectMany(go => go.components.Where(c => !c.destroyed && type.IsInstanceOfType(c))).ToArray();

@@ -29,10 +29,11 @@ namespace UnityEngine
         public static Object Load(string path, Type systemTypeInstance)
         {
             if (path == null) return null;
+            // A host asset hides the file at its path; a null one hides it with nothing.
             if (hostAssets.TryGetValue(path, out Object asset))
             {
-                if (asset != null && systemTypeInstance.IsInstanceOfType(asset)) return asset;
                 if (asset is GameObject go && typeof(Component).IsAssignableFrom(systemTypeInstance)) return go.GetComponent(systemTypeInstance);
+                return systemTypeInstance.IsInstanceOfType(asset) ? asset : null;
             }
             if (cache.TryGetValue((path, systemTypeInstance), out Object cached) && cached != null) return cached;
             Object loaded = LoadFile(path, systemTypeInstance);

@@ -1,10 +1,7 @@
 // Plain stand-in for the Unity engine: uGUI Graphic and MaskableGraphic.
 namespace UnityEngine.EventSystems
 {
-    public abstract class UIBehaviour : MonoBehaviour
-    {
-        public virtual bool IsActive() => isActiveAndEnabled;
-    }
+    public abstract class UIBehaviour : MonoBehaviour { }
 }
 
 namespace UnityEngine.UI
@@ -21,14 +18,7 @@ namespace UnityEngine.UI
         public virtual Material material { get => m_Material; set => m_Material = value; }
         public RectTransform rectTransform => transform as RectTransform;
         public Canvas canvas => GetComponentInParent<Canvas>();
-        public virtual void SetAllDirty() { }
-        public virtual void SetVerticesDirty() { }
-        public virtual void SetLayoutDirty() { }
-        public virtual void SetMaterialDirty() { }
     }
 
-    public abstract class MaskableGraphic : Graphic
-    {
-        public bool maskable = true;
-    }
+    public abstract class MaskableGraphic : Graphic { }
 }

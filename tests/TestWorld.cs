@@ -1,0 +1,144 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+// The host is one world per process, so tests take turns.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// Each test starts from a fresh world, with its own PlayerPrefs file and the log collected.
+/// </summary>
+public abstract class TestWorld : IDisposable
+{
+    protected readonly List<string> Logs = new List<string>();
+    readonly string prefs = Path.Combine(Path.GetTempPath(), "prefs-" + Guid.NewGuid().ToString("N") + ".txt");
+
+    protected TestWorld()
+    {
+        Host.Reset();
+        Host.PrefsFile = prefs;
+        Application.logMessageReceived += Record;
+    }
+
+    public virtual void Dispose()
+    {
+        Application.logMessageReceived -= Record;
+        Host.Reset();
+        File.Delete(prefs);
+    }
+
+    void Record(string message, string stackTrace, LogType type) => Logs.Add($"[{type}] {message}");
+
+    protected bool Logged(LogType type, string part) => Logs.Any(l => l.StartsWith($"[{type}]") && l.Contains(part));
+
+    protected static T Add<T>(GameObject go, params (string field, object value)[] fields) where T : Component
+    {
+        T component = go.AddComponent<T>();
+        foreach ((string field, object value) in fields) Host.Set(component, field, value);
+        return component;
+    }
+
+    protected static GameObject Child(GameObject parent, string name, Vector2 local)
+    {
+        GameObject go = new GameObject(name);
+        go.transform.SetParent(parent.transform, false);
+        go.transform.localPosition = local;
+        return go;
+    }
+
+    /// <summary>
+    /// A block: a body with a box collider and its ShipComponent.
+    /// </summary>
+    protected static Rigidbody2D Block(GameObject parent, string name, Vector2 local, float mass = 1f)
+    {
+        GameObject go = Child(parent, name, local);
+        Rigidbody2D body = go.AddComponent<Rigidbody2D>();
+        body.mass = mass;
+        go.AddComponent<BoxCollider2D>().size = new Vector2(1f, 0.6f);
+        go.AddComponent<ShipComponent>();
+        return body;
+    }
+
+    protected static Thruster Nozzle(Rigidbody2D block, string name, Vector2 local, KeyCode key, float force = 5f)
+        => Add<Thruster>(Child(block.gameObject, name, local), ("thrustKey", key), ("thrustForce", force));
+
+    /// <summary>
+    /// The ship as a prefab, the way the scene's asset holds it: a hull and an upper block joined
+    /// by a FixedJoint2D, Left/Right/Main thrusters (A, D, W), the camera anchor and a Scanner.
+    /// It is registered under "Ship", the path BootConfig.json names.
+    /// </summary>
+    protected static ShipRig ShipPrefab()
+    {
+        GameObject root = Host.Prefab("Ship");
+        Rigidbody2D hull = Block(root, "Hull", Vector2.zero, 2f);
+        Rigidbody2D upper = Block(root, "2a_body_upper 1", new Vector2(0f, 0.6f));
+        FixedJoint2D joint = upper.gameObject.AddComponent<FixedJoint2D>();
+        joint.connectedBody = hull;
+        Nozzle(hull, "LeftThruster", new Vector2(-0.5f, -0.3f), KeyCode.A);
+        Nozzle(hull, "RightThruster", new Vector2(0.5f, -0.3f), KeyCode.D);
+        Nozzle(hull, "MainThruster", new Vector2(0f, -0.3f), KeyCode.W, 10f);
+        GameObject anchor = Child(hull.gameObject, "CameraAnchor", Vector2.zero);
+        Child(upper.gameObject, "Scanner", new Vector2(0f, 0.3f)).AddComponent<Scanner>();
+        root.AddComponent<ShipAssembly>();
+        ShipRig rig = Add<ShipRig>(root, ("cameraAnchor", anchor.transform), ("cameraSwitchJoints", new[] { joint }));
+        Host.AddAsset("Ship", root);
+        return rig;
+    }
+
+    /// <summary>
+    /// The scene's camera, with the follow script and the listener.
+    /// </summary>
+    protected static Camera SceneCamera()
+    {
+        GameObject go = new GameObject("Main Camera");
+        go.tag = "MainCamera";
+        go.transform.position = new Vector3(0f, 0f, -10f);
+        Camera camera = go.AddComponent<Camera>();
+        camera.orthographic = true;
+        camera.orthographicSize = 5f;
+        go.AddComponent<CameraFollow>();
+        go.AddComponent<AudioListener>();
+        return camera;
+    }
+
+    /// <summary>
+    /// Boots a scene holding the camera, a ShipSpawn at the origin and whatever
+    /// <paramref name="scene"/> adds, runs the first frame, and presses the menu's Start when asked.
+    /// </summary>
+    protected static BootContext Boot(Action scene = null, bool start = true, bool spawn = true)
+    {
+        ShipPrefab();
+        Host.AddScene("Test", () =>
+        {
+            SceneCamera();
+            if (spawn) new GameObject("ShipSpawn").AddComponent<ShipSpawn>();
+            scene?.Invoke();
+        });
+        Host.Start("Test");
+        Host.Frame();
+        if (start) StartGame();
+        return Bootstrapper.Context;
+    }
+
+    /// <summary>
+    /// Clicks the main menu's Start button, as the player does.
+    /// </summary>
+    protected static void StartGame()
+    {
+        MainMenu menu = UnityEngine.Object.FindObjectOfType<MainMenu>();
+        UnityEngine.UI.Button button = menu != null ? menu.GetComponentInChildren<UnityEngine.UI.Button>() : null;
+        if (button != null) Host.Click(button);
+        Host.Frame();
+    }
+
+    protected static void Hold(KeyCode key, float seconds)
+    {
+        Host.Press(key);
+        Host.Run(seconds);
+        Host.Release(key);
+        Host.Frame();
+    }
+}
