@@ -67,7 +67,7 @@ static class Program
 
     // What a HUD object's text shows.
     static string Shown(string hud)
-        => GameObject.Find(hud)?.GetComponentInChildren<TextMeshPro>() is TextMeshPro text ? text.text : "(not shown)";
+        => GameObject.Find(hud)?.GetComponentInChildren<TextMeshPro>() is TextMeshPro text ? text.text.Replace("\n", " / ") : "(not shown)";
 
     static void Show(string when)
     {

@@ -213,13 +213,6 @@ namespace UnityEngine
             set { pathCount = 1; SetPath(0, value); }
         }
 
-        public int GetTotalPointCount()
-        {
-            int n = 0;
-            foreach (Vector2[] path in m_Paths) n += path.Length;
-            return n;
-        }
-
         internal override List<Vector2[]> WorldPaths()
         {
             List<Vector2[]> paths = new List<Vector2[]>();

@@ -30,8 +30,6 @@ namespace UnityEngine
 
         public Vector2 reactionForce => impulse / lastDt;
         public float reactionTorque => angularImpulse / lastDt;
-        public Vector2 GetReactionForce(float timeStep) => impulse / timeStep;
-        public float GetReactionTorque(float timeStep) => angularImpulse / timeStep;
     }
 
     public class AnchoredJoint2D : Joint2D
@@ -79,8 +77,6 @@ namespace UnityEngine
 
     public class FixedJoint2D : AnchoredJoint2D
     {
-        public float dampingRatio;
-        public float frequency;
         [NonSerialized] float m_ReferenceAngle;
 
         /// <summary>The connected body's angle less this body's, held by the joint.</summary>

@@ -6,7 +6,8 @@ namespace UnityEngine
 {
     public static class Physics2D
     {
-        public static readonly Vector2 DefaultGravity = new Vector2(0f, -9.81f);
+        // The project's physics settings: space has no global gravity; wells pull instead.
+        public static readonly Vector2 DefaultGravity = Vector2.zero;
         public static Vector2 gravity { get; set; } = DefaultGravity;
         public static bool queriesHitTriggers = true;
         public const int DefaultRaycastLayers = ~(1 << 2);
@@ -69,7 +70,6 @@ namespace UnityEngine
         }
 
         public void SetLayerMask(LayerMask mask) { layerMask = mask; useLayerMask = true; }
-        public void ClearLayerMask() => useLayerMask = false;
 
         public bool IsFilteringTrigger(Collider2D collider) => !useTriggers && collider.isTrigger;
         public bool IsFilteringLayerMask(GameObject obj) => useLayerMask && (layerMask.value & (1 << obj.layer)) == 0;
@@ -107,7 +107,6 @@ namespace UnityEngine
         public Collider2D collider { get; internal set; }
         public Collider2D otherCollider { get; internal set; }
         public Vector2 relativeVelocity { get; internal set; }
-        public bool enabled => true;
 
         public Rigidbody2D rigidbody => collider != null ? collider.attachedRigidbody : null;
         public Rigidbody2D otherRigidbody => otherCollider != null ? otherCollider.attachedRigidbody : null;

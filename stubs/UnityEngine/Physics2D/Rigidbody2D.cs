@@ -38,12 +38,6 @@ namespace UnityEngine
         internal override void OnAttached() => PhysicsWorld.Add(this);
         internal override void OnDetached() => PhysicsWorld.Remove(this);
 
-        public bool isKinematic
-        {
-            get => bodyType == RigidbodyType2D.Kinematic;
-            set => bodyType = value ? RigidbodyType2D.Kinematic : RigidbodyType2D.Dynamic;
-        }
-
         public float mass
         {
             get => m_Mass;
@@ -120,13 +114,6 @@ namespace UnityEngine
                 float i = inertia;
                 if (i > 0f) angularVelocity += torque / i * Mathf.Rad2Deg;
             }
-        }
-
-        public Vector2 GetPointVelocity(Vector2 point)
-        {
-            Vector2 r = point - worldCenterOfMass;
-            float w = angularVelocity * Mathf.Deg2Rad;
-            return velocity + new Vector2(-w * r.y, w * r.x);
         }
     }
 }
