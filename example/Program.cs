@@ -79,8 +79,6 @@ static class Program
 
     static void Main()
     {
-        // The project's 2D physics settings: a space game has no global gravity.
-        Physics2D.gravity = Vector2.zero;
         ShipPrefab();
         Host.AddScene("Space", Space);
         Host.Start("Space");
@@ -98,5 +96,6 @@ static class Program
         Host.Release(KeyCode.W);
         Host.Run(1f);
         Show("coasting 1 s");
+        Console.WriteLine("-- labels drawn: " + string.Join(" | ", Host.Labels));
     }
 }

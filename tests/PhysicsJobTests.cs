@@ -8,12 +8,6 @@ using Xunit;
 /// </summary>
 public class PhysicsJobTests : TestWorld
 {
-    public PhysicsJobTests()
-    {
-        // The project's 2D physics settings: a space game has no global gravity.
-        Physics2D.gravity = Vector2.zero;
-    }
-
     static Rigidbody2D Loose(string name, Vector2 at, float mass)
     {
         GameObject go = new GameObject(name);

@@ -94,9 +94,106 @@ public class TravelJobTests : TestWorld
         Assert.NotNull(context.Ship);
         Assert.Equal(new Vector2(40f, 30f), (Vector2)context.Ship.transform.position);
         Assert.Equal(tank - 1000f, context.Ship.GetComponent<Fuel>().Current);
-        Assert.Same(context.Ship.CameraAnchor, context.Camera.GetComponent<CameraFollow>() != null ? context.Ship.CameraAnchor : null);
+        Assert.Same(context.Ship.CameraAnchor, context.Camera.Target);
         Assert.Equal(3, context.Cargo.Count);
         Assert.Same(context.Root.GetComponent<Cargo>(), context.Cargo);
         Assert.Null(List());
+    }
+
+    [Fact]
+    public void Job20_AnUnpaidRouteWarnsAndStaysAndEscClosesAndUnfreezes()
+    {
+        BootContext context = BootAtGate(("Марс", "Moon", 99999f));
+        ShipRig first = context.Ship;
+        LeaveWell();
+        float tank = first.GetComponent<Fuel>().Current;
+
+        Tap(KeyCode.Alpha1);
+        Assert.Contains("Не хватает Δv на Марс.", List().text);
+        Assert.Equal(tank, first.GetComponent<Fuel>().Current);
+        Assert.Null(context.CarriedDeltaV);
+        Assert.Equal("Test", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+        Assert.Equal(0f, Time.timeScale);
+
+        Tap(KeyCode.Escape);
+        Assert.Null(List());
+        Assert.Equal(1f, Time.timeScale);
+        Assert.Same(first, context.Ship);
+    }
+
+    [Fact]
+    public void Job20_LoadBeforeBootOrWithNoNameLogsAndLoadsNothing()
+    {
+        Host.AddScene("Moon", () => new GameObject("Moon marker"));
+        Bootstrapper.Load("Moon");
+        Host.Frame();
+        Assert.True(Logged(LogType.Error, "[Boot] Cannot load a scene before boot finishes."));
+        Assert.Null(GameObject.Find("Moon marker"));
+
+        Boot();
+        Bootstrapper.Load("");
+        Host.Frame();
+        Assert.True(Logged(LogType.Error, "[Boot] Cannot load a scene with no name."));
+        Assert.Equal("Test", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+    }
+
+    [Fact]
+    public void Job21_RestartLaunchesANewShipAtTheSpawnAndPointsTheHudAndGrappleAtIt()
+    {
+        // The spawn sits right of a body, so the ship starts on an orbit; a crate lies ahead of it.
+        BootContext context = Boot(() =>
+        {
+            GameObject moon = new GameObject("Moon");
+            moon.SetActive(false);
+            GravityWell well = moon.AddComponent<GravityWell>();
+            object balance = typeof(GravityWell).GetField("balance", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(well);
+            FieldInfo kind = balance.GetType().GetField("kind", BindingFlags.Instance | BindingFlags.NonPublic);
+            kind.SetValue(balance, Enum.ToObject(kind.FieldType, 1));
+            moon.SetActive(true);
+            GameObject spawn = new GameObject("ShipSpawn");
+            spawn.transform.position = new Vector3(well.BodyRadius * 2f, 0f, 0f);
+            Host.Set(spawn.AddComponent<ShipSpawn>(), "orbit", well);
+            GameObject crate = new GameObject("Crate");
+            crate.transform.position = spawn.transform.position + new Vector3(0f, 6f, 0f);
+            crate.AddComponent<BoxCollider2D>();
+            crate.AddComponent<Rigidbody2D>();
+            crate.AddComponent<TetherPoint>();
+        }, spawn: false);
+        Assert.NotEqual(Vector2.zero, context.ShipSpawnVelocity);
+        ShipRig old = context.Ship;
+        Grapple oldGrapple = context.Grapple;
+        Hold(KeyCode.W, 0.5f);
+        Tap(KeyCode.E);
+        Assert.Equal(1, oldGrapple.LiveCount);
+        context.Guide.Set(GameObject.Find("Crate").transform, "Ящик");
+
+        // Before Initialise a ShipRespawn does nothing.
+        new GameObject("Stray").AddComponent<ShipRespawn>().Restart();
+        Assert.Same(old, context.Ship);
+
+        context.Root.GetComponent<ShipRespawn>().Restart();
+        ShipRig ship = context.Ship;
+        Assert.NotSame(old, ship);
+        Assert.Same(ship, ShipRig.Controlled);
+        Assert.Equal(0, oldGrapple.LiveCount);
+        Assert.Equal(context.ShipSpawn.position, ship.transform.position);
+        Assert.All(ship.GetComponentsInChildren<Rigidbody2D>(), b => Assert.Equal(context.ShipSpawnVelocity, b.velocity));
+        Assert.Same(ship.CameraAnchor, context.Camera.Target);
+        Assert.True(context.Grapple.transform.IsChildOf(ship.transform));
+
+        // The levers drive the new ship's thrusters and S toggles its scanner.
+        Host.Drag(GameObject.Find("[HUD] Thrust levers").GetComponentInChildren<UnityEngine.UI.Slider>(), 0.25f);
+        Assert.Contains(ship.GetComponentsInChildren<Thruster>(), t => t.Level == 0.25f);
+        Tap(KeyCode.S);
+        Assert.True(ship.GetComponentInChildren<Scanner>().BeamOn);
+
+        // One gravity pip; it, the inertia pip and the guide's mark sit on the new ship, and the
+        // fuel readout reads its full tank.
+        Assert.Single(UnityEngine.Object.FindObjectsOfType<TrackingPip>(), p => p.name.EndsWith("gravity pip"));
+        Vector3 anchor = ship.CameraAnchor.position;
+        Assert.All(UnityEngine.Object.FindObjectsOfType<TrackingPip>(), p => Assert.Equal(anchor, p.transform.position));
+        Assert.Equal("Δv " + WorldScale.FormatMetersPerSecond(ship.GetComponent<Fuel>().Current),
+            GameObject.Find("[HUD] Fuel").GetComponentInChildren<TextMeshPro>().text);
+        Assert.NotEqual(old.GetComponent<Fuel>().Current, ship.GetComponent<Fuel>().Current);
     }
 }

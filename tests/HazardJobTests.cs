@@ -1,0 +1,104 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using TMPro;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// Jobs 22 to 24: the deleter swallows bodies, the abyss ends a flight that leaves the play area,
+/// and threats get a red ring.
+/// </summary>
+public class HazardJobTests : TestWorld
+{
+    static Rigidbody2D Loose(string name, Vector2 at, RigidbodyType2D type = RigidbodyType2D.Dynamic)
+    {
+        GameObject go = new GameObject(name);
+        go.transform.position = at;
+        go.AddComponent<CircleCollider2D>().radius = 0.5f;
+        Rigidbody2D body = go.AddComponent<Rigidbody2D>();
+        body.bodyType = type;
+        return body;
+    }
+
+    static Deleter Hole(Vector2 at, params (string field, object value)[] fields)
+    {
+        GameObject go = new GameObject("Deleter");
+        go.transform.position = at;
+        return Add<Deleter>(go, fields);
+    }
+
+    static SpriteRenderer Disc(Deleter deleter) => deleter.GetComponentInChildren<SpriteRenderer>(true);
+
+    /// <summary>A field row of the balance sheet as the serializer fills it.</summary>
+    static BalanceConfig.FieldBalance Row(string id, bool hole, float radius)
+    {
+        BalanceConfig.FieldBalance row = new BalanceConfig.FieldBalance();
+        foreach ((string field, object value) in new (string, object)[] { ("id", id), ("hasDeleter", hole), ("deleteRadius", radius) })
+            typeof(BalanceConfig.FieldBalance).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(row, value);
+        return row;
+    }
+
+    [Fact]
+    public void Job22_ABodyCrossingTheHoleIsSeveredUnjoinedAnnouncedAndRemoved()
+    {
+        Joint2D own = null, tow = null;
+        Rigidbody2D tug = null, kinematic = null, underneath = null;
+        Deleter deleter = null;
+        List<(GameObject body, bool severed, bool ownOn, bool towOn)> swallowed = new List<(GameObject, bool, bool, bool)>();
+        Boot(() =>
+        {
+            // The ship spawns at the origin: its upper block (y 0.3 to 0.9) reaches into this hole, the hull not.
+            deleter = Hole(new Vector2(0f, 1.5f), ("radius", 0.7f));
+            underneath = Loose("Core", new Vector2(0f, 1.5f));
+            underneath.transform.SetParent(deleter.transform, true);
+            kinematic = Loose("Buoy", new Vector2(0.5f, 1.8f), RigidbodyType2D.Kinematic);
+            tug = Loose("Tug", new Vector2(4f, 1f));
+            Deleter.Swallowed += go => swallowed.Add((go, go.GetComponent<ShipComponent>().IsDetached, own.enabled, tow.enabled));
+        }, start: false);
+        ShipRig ship = Bootstrapper.Context.Ship;
+        Rigidbody2D upper = ship.transform.Find("2a_body_upper 1").GetComponent<Rigidbody2D>();
+        own = upper.GetComponent<FixedJoint2D>();
+        tow = tug.gameObject.AddComponent<DistanceJoint2D>();
+        tow.connectedBody = upper;
+
+        StartGame();
+
+        (GameObject body, bool severed, bool ownOn, bool towOn) = Assert.Single(swallowed);
+        Assert.Same(upper.gameObject, body);
+        Assert.True(severed);
+        Assert.False(ownOn);
+        Assert.False(towOn);
+        Assert.True(upper == null && own == null && tow == null);
+        Assert.Equal(new[] { "Hull" }, ship.GetComponent<ShipAssembly>().Attached.Select(p => p.name));
+        Assert.True(tug != null && kinematic != null && underneath != null && ship != null);
+        // The disc is drawn the hole's size: 1.4 across.
+        Assert.True(Disc(deleter).enabled);
+        Assert.Equal(1.4f, Disc(deleter).bounds.size.x, 3);
+    }
+
+    [Fact]
+    public void Job22_TheSheetSetsOrTurnsOffTheHoleAndCrewOnlyTakesOnlyCrewAndRubbish()
+    {
+        BalanceConfig sheet = ScriptableObject.CreateInstance<BalanceConfig>();
+        Host.Set(sheet, "fields", new[] { Row("pit", true, 2.5f), Row("shut", false, 2.5f) });
+        Host.AddAsset("BalanceConfig", sheet);
+        Deleter pit = Hole(Vector2.zero, ("balanceId", "pit"), ("radius", 1f));
+        Deleter shut = Hole(new Vector2(20f, 0f), ("balanceId", "shut"));
+        Deleter picky = Hole(new Vector2(40f, 0f), ("crewOnly", true));
+        Rigidbody2D inPit = Loose("Rock", new Vector2(2f, 0f));
+        Rigidbody2D inShut = Loose("Rock", new Vector2(20f, 0f));
+        Rigidbody2D crew = Loose("Cosmonaut", new Vector2(40f, 1f));
+        crew.gameObject.AddComponent<Crew>();
+        Rigidbody2D rubbish = Loose("Rubbish", new Vector2(41f, 0f));
+        rubbish.gameObject.AddComponent<RubbishPass>();
+        Rigidbody2D plain = Loose("Rock", new Vector2(39f, 0f));
+
+        Host.Frame();
+
+        Assert.True(inPit == null && crew == null && rubbish == null);
+        Assert.True(inShut != null && plain != null);
+        Assert.Equal(5f, Disc(pit).bounds.size.x, 3);
+        Assert.False(Disc(shut).enabled);
+    }
+}
