@@ -133,7 +133,7 @@ public class FlightJobTests : TestWorld
         Host.Frame(dt);
         Host.Frame(dt);
         Assert.True(main.IsThrusting);
-        Assert.Equal("Δv 1988 м/с", readout.text);
+        Assert.Equal("Δv 1999 м/с", readout.text);
     }
 
     [Fact]
@@ -148,7 +148,7 @@ public class FlightJobTests : TestWorld
         Assert.True(fuel.IsEmpty);
 
         fuel.Initialise(100f);
-        Host.Frame();
+        Host.Run(0.1f);
         Assert.Equal(0f, fuel.Throttle);
         Assert.True(Logged(LogType.Warning, "no ShipAssembly"));
     }

@@ -84,6 +84,8 @@ public class HazardJobTests : TestWorld
         Host.Set(sheet, "fields", new[] { Row("pit", true, 2.5f), Row("shut", false, 2.5f) });
         Host.AddAsset("BalanceConfig", sheet);
         Deleter pit = Hole(Vector2.zero, ("balanceId", "pit"), ("radius", 1f));
+        // A scaled deleter still draws its disc at the hole's world size.
+        pit.transform.localScale = new Vector3(2f, 2f, 1f);
         Deleter shut = Hole(new Vector2(20f, 0f), ("balanceId", "shut"));
         Deleter picky = Hole(new Vector2(40f, 0f), ("crewOnly", true));
         Rigidbody2D inPit = Loose("Rock", new Vector2(2f, 0f));
@@ -94,11 +96,123 @@ public class HazardJobTests : TestWorld
         rubbish.gameObject.AddComponent<RubbishPass>();
         Rigidbody2D plain = Loose("Rock", new Vector2(39f, 0f));
 
-        Host.Frame();
+        Host.Frame(Time.fixedDeltaTime);
 
         Assert.True(inPit == null && crew == null && rubbish == null);
         Assert.True(inShut != null && plain != null);
         Assert.Equal(5f, Disc(pit).bounds.size.x, 3);
         Assert.False(Disc(shut).enabled);
+    }
+
+    /// <summary>A play area round the origin, 6 by 6, and another at <paramref name="at"/>.</summary>
+    static void Area(Vector2 at)
+    {
+        GameObject go = new GameObject("Abyss");
+        go.transform.position = at;
+        BoxCollider2D box = go.AddComponent<BoxCollider2D>();
+        box.size = new Vector2(6f, 6f);
+        box.isTrigger = true;
+        go.AddComponent<Abyss>();
+    }
+
+    static TextMeshProUGUI ClosingLine() => Object.FindObjectsOfType<TextMeshProUGUI>().SingleOrDefault(t => t.text.Contains("abyss"));
+
+    [Fact]
+    public void Job23_FlyingOutOfThePlayAreaHoldsTheCameraAndEndsOnceTheShipIsOutOfView()
+    {
+        // The ship spawns inside the first area and outside the second, which must not set it off.
+        Boot(() => { Area(Vector2.zero); Area(new Vector2(0f, -40f)); });
+        Transform anchor = Bootstrapper.Context.Ship.CameraAnchor;
+        Camera camera = Camera.main;
+
+        Host.Press(KeyCode.W);
+        for (int i = 0; i < 600 && Time.timeScale > 0f; i++) Host.Frame();
+
+        // The camera followed up to the edge (the hull clears y 3 at y 3.3) and held there, and
+        // the end came as the anchor left the top of the view, before the four seconds ran out.
+        Assert.Equal(0f, Time.timeScale);
+        Assert.InRange(camera.transform.position.y, 3f, 3.4f);
+        Assert.True(camera.WorldToViewportPoint(anchor.position).y > 1f);
+        Assert.True(Time.time < 4f);
+        TextMeshProUGUI line = ClosingLine();
+        Assert.Equal("You have flown away into the eternal abyss.", line.text);
+        Assert.Equal(RenderMode.ScreenSpaceOverlay, line.canvas.renderMode);
+        Vector3 stopped = anchor.position;
+        Host.Frame();
+        Assert.Equal(stopped, anchor.position);
+    }
+
+    [Fact]
+    public void Job23_AShipDriftingOutSlowlyEndsTheFlightFourSecondsAfterLeaving()
+    {
+        Boot(() => Area(Vector2.zero));
+        Transform anchor = Bootstrapper.Context.Ship.CameraAnchor;
+        // A short burn: about 1 unit/s upward.
+        Hold(KeyCode.W, 0.3f);
+        while (anchor.position.y <= 3.3f) Host.Frame();
+
+        Host.Run(3.8f);
+        Assert.Equal(1f, Time.timeScale);
+        Assert.Null(ClosingLine());
+        Host.Run(0.4f);
+        Assert.Equal(0f, Time.timeScale);
+        Assert.NotNull(ClosingLine());
+    }
+
+    static Rigidbody2D Threatened(Rigidbody2D body) => body.GetComponent<ImportantRing>() is ImportantRing ring && ring.Threat ? body : null;
+
+    [Fact]
+    public void Job24_AFastBodyOnCourseGetsARedRingThatClearsWhenItTurnsAwayOrSlows()
+    {
+        Rigidbody2D rock = null, wide = null;
+        Boot(() =>
+        {
+            rock = Loose("Rock", new Vector2(20f, 0f));
+            wide = Loose("Stone", new Vector2(20f, 10f));
+        });
+        rock.velocity = wide.velocity = new Vector2(-10f, 0f);
+        Host.Frame();
+        Host.Frame();
+
+        ImportantRing ring = rock.GetComponent<ImportantRing>();
+        Assert.True(ring.Threat);
+        SpriteRenderer drawn = GameObject.Find("Rock mark").transform.Find("Ring").GetComponent<SpriteRenderer>();
+        Assert.True(drawn.enabled);
+        Assert.Equal(Color.red, drawn.color);
+        // Fast, but its course passes 10 units wide of the ship.
+        Assert.Null(wide.GetComponent<ImportantRing>());
+
+        rock.velocity = new Vector2(10f, 0f);
+        Host.Frame();
+        Assert.False(ring.Threat);
+        rock.velocity = new Vector2(-10f, 0f);
+        Host.Frame();
+        Assert.True(ring.Threat);
+        rock.velocity = new Vector2(-2f, 0f);
+        Host.Frame();
+        Assert.False(ring.Threat);
+    }
+
+    [Fact]
+    public void Job24_AnotherShipIsOneVesselWithOneRingOverItsWholeHull()
+    {
+        Boot();
+        ShipRig other = Object.Instantiate(Bootstrapper.Context.Config.ShipPrefab, new Vector3(-20f, 0f, 0f), Quaternion.identity);
+        other.Launch(new Vector2(10f, 0f));
+        Host.Frame();
+        Host.Frame();
+
+        Rigidbody2D[] blocks = other.GetComponentsInChildren<Rigidbody2D>();
+        Rigidbody2D host = blocks.OrderBy(b => b.GetInstanceID()).First();
+        Assert.Equal(new[] { host }, blocks.Where(b => Threatened(b) != null));
+        // The hull (y -0.3 to 0.3) and the upper block (0.3 to 0.9), 1 wide: centre 0.3 up, to the far corner.
+        ImportantRing ring = host.GetComponent<ImportantRing>();
+        Assert.Equal(Mathf.Sqrt(0.5f * 0.5f + 0.6f * 0.6f), ring.Radius, 4);
+        Transform drawn = GameObject.Find(host.name + " mark").transform;
+        Assert.Equal(host.position.y + 0.3f, drawn.position.y, 3);
+
+        other.Launch(new Vector2(-10f, 0f));
+        Host.Frame();
+        Assert.False(ring.Threat);
     }
 }

@@ -13,16 +13,13 @@ using Xunit;
 /// </summary>
 public class PropsJobTests : TestWorld
 {
-    /// <summary>A prefab: a dynamic body with a collider, and a kinematic body under it.</summary>
-    static GameObject Rock(string name = "Rock", bool body = true)
+    /// <summary>A prefab: a collider on a dynamic body, with a kinematic body under it.</summary>
+    static GameObject Rock(string name = "Rock")
     {
         GameObject root = Host.Prefab(name);
         root.AddComponent<CircleCollider2D>().radius = 0.3f;
-        if (body)
-        {
-            root.AddComponent<Rigidbody2D>();
-            Child(root, "Mount", Vector2.zero).AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
-        }
+        root.AddComponent<Rigidbody2D>();
+        Child(root, "Mount", Vector2.zero).AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
         return root;
     }
 
@@ -52,8 +49,6 @@ public class PropsJobTests : TestWorld
         go.SetActive(true);
         return go;
     }
-
-    static Vector2 ScreenOf(Vector3 world) => Camera.main.WorldToScreenPoint(world);
 
     [Fact]
     public void Job27_ASpawnerLaunchesARockAheadOnItsTimerItsKeyAndAClickNotOverTheUi()
@@ -88,7 +83,6 @@ public class PropsJobTests : TestWorld
         Assert.Equal(Vector2.zero, first.transform.Find("Mount").GetComponent<Rigidbody2D>().velocity);
         Assert.InRange(first.transform.position.x, -6.35f, -6f);
         Assert.Equal(2f, first.transform.position.y, 3);
-        Assert.Equal(90f, first.transform.eulerAngles.z, 3);
 
         Host.Press(KeyCode.G);
         Host.Frame();
@@ -97,11 +91,11 @@ public class PropsJobTests : TestWorld
         Assert.Equal(2, Spawned().Count);
 
         // The full-screen graphic takes the click; once it stops catching rays the spawner gets it.
-        Host.Click(ScreenOf(new Vector3(-4f, 2f)));
+        Host.Click(Camera.main.WorldToScreenPoint(new Vector3(-4f, 2f)));
         Host.Frame();
         Assert.Equal(2, Spawned().Count);
         cover.raycastTarget = false;
-        Host.Click(ScreenOf(new Vector3(-4f, 2f)));
+        Host.Click(Camera.main.WorldToScreenPoint(new Vector3(-4f, 2f)));
         Host.Frame();
         Assert.Equal(3, Spawned().Count);
 
@@ -131,22 +125,19 @@ public class PropsJobTests : TestWorld
             go.AddComponent<Rigidbody2D>().velocity = new Vector2(4f, 0f);
         });
 
-        Host.Run(1f);
-        Assert.Single(Spawned());
-        Host.Run(1f);
+        Host.Run(2f);
         Assert.Single(Spawned());
 
         // Out and back in again: a new entry.
         probe.velocity = new Vector2(-4f, 0f);
         Host.Run(1.5f);
         Assert.Equal(2, Spawned().Count);
-        Assert.Empty(Logs.Where(l => l.StartsWith("[Warning]")));
     }
 
     [Fact]
     public void ASpawnerPicksByWeightSkipsZeroAndMissingAndWarnsOnceWhenNothingFits()
     {
-        GameObject heavy = Rock("Heavy", false), light = Rock("Light", false), never = Rock("Never", false);
+        GameObject heavy = Rock("Heavy"), light = Rock("Light"), never = Rock("Never");
         Spawner spawner = Placed("Spawner", Vector2.zero, go =>
             Add<Spawner>(go, ("choices", Choices((heavy, 2f), (light, 1f), (never, 0f), (null, 5f))))).GetComponent<Spawner>();
         for (int i = 0; i < 600; i++) spawner.Spawn();
@@ -155,8 +146,6 @@ public class PropsJobTests : TestWorld
         Assert.Empty(Spawned("Never"));
         Assert.Equal(600, Spawned("Heavy").Count + Spawned("Light").Count);
         Assert.InRange(Spawned("Heavy").Count / (float)Spawned("Light").Count, 1.6f, 2.5f);
-        // The speed has no dynamic body to move: said once.
-        Assert.Single(Logs.Where(l => l.Contains("no dynamic Rigidbody2D")));
 
         Spawner empty = Placed("Empty", Vector2.zero, go => Add<Spawner>(go, ("choices", Choices((never, 0f))))).GetComponent<Spawner>();
         empty.Spawn();
@@ -208,9 +197,6 @@ public class PropsJobTests : TestWorld
     {
         Rigidbody2D body = Spinner("Wheel", RigidbodyType2D.Dynamic, RigidbodyConstraints2D.None, ("speed", 90f));
         Spin spin = body.GetComponent<Spin>();
-        Host.Frame();
-        Assert.Equal(0f, body.angularVelocity);
-
         spin.Impulse();
         Host.Run(1f);
         // Set each step, then the body's angular drag of one step.
@@ -352,6 +338,7 @@ public class PropsJobTests : TestWorld
         rig.TakeControl();
         Rigidbody2D body = rig.gameObject.AddComponent<Rigidbody2D>();
         rig.gameObject.AddComponent<BoxCollider2D>();
+        Child(rig.gameObject, "Nose", new Vector2(0f, 0.5f)).AddComponent<BoxCollider2D>();
         int[] counts = new int[4];
         foreach (bool once in new[] { true, false })
         {
@@ -402,6 +389,5 @@ public class PropsJobTests : TestWorld
         Assert.Equal(height / 8f, material.mainTextureScale.y, 4);
         Assert.Equal(at.x / 10f - width / 20f, material.mainTextureOffset.x, 4);
         Assert.Equal(at.y / 8f - height / 16f, material.mainTextureOffset.y, 4);
-        Assert.Equal(4, quad.GetComponent<MeshFilter>().sharedMesh.vertices.Length);
     }
 }

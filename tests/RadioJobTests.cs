@@ -28,6 +28,33 @@ public class RadioJobTests : TestWorld
     static AudioSource Source => RadioSpeaker.Current.GetComponent<AudioSource>();
     static string Playing => Source.isPlaying ? Source.clip.name : null;
 
+    /// <summary>Does <paramref name="act"/>, then lists the clips that start playing over 4 s.</summary>
+    static AudioClip[] Heard(Action act)
+    {
+        act();
+        var heard = new System.Collections.Generic.List<AudioClip>();
+        bool was = false;
+        for (int frame = 0; frame < 240; frame++)
+        {
+            Host.Frame();
+            bool now = RadioSpeaker.Current != null && Source.isPlaying;
+            if (now && !was) heard.Add(Source.clip);
+            was = now;
+        }
+        return heard.ToArray();
+    }
+
+    static GameObject Body(string name, Vector2 at)
+    {
+        GameObject go = new GameObject(name);
+        go.transform.position = at;
+        go.AddComponent<Rigidbody2D>();
+        go.AddComponent<CircleCollider2D>().radius = 0.5f;
+        return go;
+    }
+
+    static string[] Names(AudioClip[] clips) => clips.Select(c => c.name).ToArray();
+
     [Fact]
     public void AGameStartCueWaitsForTheMenuThenPlaysEachBakedLineInTurnInUnscaledTime()
     {
@@ -54,5 +81,50 @@ public class RadioJobTests : TestWorld
         Assert.Equal("Второй Radio", Playing);
         Host.Run(Source.clip.length + 0.6f);
         Assert.Null(Playing);
+    }
+
+    [Fact]
+    public void CuesFireOnTheFirstScanTheirOwnScanAndTheirBodySwallowed()
+    {
+        Scannable wreck = null;
+        GameObject junk = null, hole = null;
+        Boot(() =>
+        {
+            Cue(new GameObject("Radio"), RadioCue.When.FirstScan, Tone("Первый скан", 0.2f));
+            wreck = new GameObject("Wreck").AddComponent<Scannable>();
+            Cue(wreck.gameObject, RadioCue.When.ThisScanned, Tone("Обломок", 0.2f));
+            junk = Body("Junk", new Vector2(30f, 0f));
+            Cue(junk, RadioCue.When.Swallowed, Tone("Мусор", 0.2f));
+            hole = Body("Rock", new Vector2(30f, 20f));   // swallowed at once, and the cue keeps silent
+            Add<Deleter>(hole = new GameObject("Hole"), ("radius", 2f)).transform.position = new Vector2(30f, 20f);
+        });
+
+        Assert.Empty(Heard(() => { }));
+        Assert.Equal(new[] { "Первый скан Radio" }, Names(Heard(() => ScanLog.Announce("Дальше", ""))));
+        Assert.Equal(new[] { "Обломок Radio" }, Names(Heard(() => ScanLog.Commit(wreck))));
+        Assert.Equal(new[] { "Мусор Radio" }, Names(Heard(() => { junk.transform.position = hole.transform.position; ScanLog.Announce("Ещё", ""); })));
+        Assert.True(junk == null);
+    }
+
+    [Fact]
+    public void ACueSpeaksOnceASessionByItsKeyAndEachClipIsBakedOnce()
+    {
+        AudioClip call = Tone("Вызов", 0.2f);
+        RadioCue first = null, twin = null, loose = null;
+        Boot(() =>
+        {
+            Cue(new GameObject("Hello"), RadioCue.When.GameStart, Tone("Привет", 0.2f));
+            first = Add<RadioCue>(new GameObject("A"), ("lines", new[] { call }), ("cueId", "call"));
+            twin = Add<RadioCue>(new GameObject("B"), ("lines", new[] { call }), ("cueId", "call"));
+            loose = Add<RadioCue>(new GameObject("C"), ("lines", new[] { call }), ("once", false));
+        });
+
+        Assert.Equal(new[] { "Привет Radio" }, Names(Heard(() => { })));
+        AudioClip[] heard = Heard(() => { first.Play(); twin.Play(); first.Play(); });
+        Assert.Equal(new[] { "Вызов Radio" }, Names(heard));
+        Assert.Equal(new[] { heard[0], heard[0] }, Heard(() => { loose.Play(); loose.Play(); }));
+
+        UnityEngine.SceneManagement.SceneManager.LoadScene("Test");
+        Assert.Empty(Heard(() => { }));   // the reloaded scene's GameStart cue keeps silent
     }
 }

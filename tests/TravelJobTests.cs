@@ -94,6 +94,8 @@ public class TravelJobTests : TestWorld
         Assert.NotNull(context.Ship);
         Assert.Equal(new Vector2(40f, 30f), (Vector2)context.Ship.transform.position);
         Assert.Equal(tank - 1000f, context.Ship.GetComponent<Fuel>().Current);
+        Assert.Equal("Δv " + WorldScale.FormatMetersPerSecond(tank - 1000f),
+            GameObject.Find("[HUD] Fuel").GetComponentInChildren<TextMeshPro>().text);
         Assert.Same(context.Ship.CameraAnchor, context.Camera.Target);
         Assert.Equal(3, context.Cargo.Count);
         Assert.Same(context.Root.GetComponent<Cargo>(), context.Cargo);
