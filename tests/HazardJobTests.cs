@@ -87,7 +87,7 @@ public class HazardJobTests : TestWorld
         // A scaled deleter still draws its disc at the hole's world size.
         pit.transform.localScale = new Vector3(2f, 2f, 1f);
         Deleter shut = Hole(new Vector2(20f, 0f), ("balanceId", "shut"));
-        Deleter picky = Hole(new Vector2(40f, 0f), ("crewOnly", true));
+        Hole(new Vector2(40f, 0f), ("crewOnly", true));
         Rigidbody2D inPit = Loose("Rock", new Vector2(2f, 0f));
         Rigidbody2D inShut = Loose("Rock", new Vector2(20f, 0f));
         Rigidbody2D crew = Loose("Cosmonaut", new Vector2(40f, 1f));
@@ -104,7 +104,7 @@ public class HazardJobTests : TestWorld
         Assert.False(Disc(shut).enabled);
     }
 
-    /// <summary>A play area round the origin, 6 by 6, and another at <paramref name="at"/>.</summary>
+    /// <summary>A play area 6 by 6 round <paramref name="at"/>: a trigger box with the Abyss.</summary>
     static void Area(Vector2 at)
     {
         GameObject go = new GameObject("Abyss");

@@ -133,7 +133,7 @@ public class MissionJobTests : TestWorld
         Assert.Equal(new[] { "Мусор" }, Marks());
         Rigidbody2D orbiter = Thrown(Vector2.zero);   // on orbit 120 above the Moon
         Assert.Equal(120f, Vector2.Distance(orbiter.position, moon.transform.position), 0);
-        Assert.Equal(moon.OrbitSpeedAt(120f), orbiter.velocity.magnitude, 2);
+        Assert.Equal(-moon.OrbitSpeedAt(120f), orbiter.velocity.x, 2);   // counterclockwise
         Assert.Equal("Космонавт", orbiter.GetComponent<Scannable>().Title);
 
         // Towing the rubbish marks the hole; the hole taking it marks the Vostok.

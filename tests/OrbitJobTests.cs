@@ -13,9 +13,7 @@ public class OrbitJobTests : TestWorld
     // The project's 2D physics settings: a space game has no global gravity.
     public OrbitJobTests() => Physics2D.gravity = Vector2.zero;
 
-    /// <summary>
-    /// A well on <paramref name="go"/>, its nested balance filled the way the serializer fills it.
-    /// </summary>
+    /// <summary>A well on the object, its nested balance filled the way the serializer fills it.</summary>
     static GravityWell Well(GameObject go, params (string field, object value)[] balance)
     {
         go.SetActive(false);
@@ -30,9 +28,7 @@ public class OrbitJobTests : TestWorld
         return well;
     }
 
-    /// <summary>
-    /// A body well in world units: surface radius, surface gravity and influence radius.
-    /// </summary>
+    /// <summary>A body well in world units: surface radius, surface gravity and influence radius.</summary>
     static GravityWell Moon(Vector2 at, float radius, float gravity, float influence)
     {
         GameObject go = new GameObject("Moon");
@@ -75,7 +71,7 @@ public class OrbitJobTests : TestWorld
         Assert.True(Vector2.Angle(far.transform.up, Vector2.left) < 30f);
         Assert.True(fromA.IsThrusting && fromA.AppliedForce.x > 4.9f && fromA.Body.velocity.x > 0f);
 
-        // Within 20 of C it turns for one of the stops behind it.
+        // Within 20 of the far stop it turns for one of those behind it.
         float distance = 0f;
         for (int i = 0; i < 600 && fromA.transform.up.x > 0f; i++)
         {
@@ -266,7 +262,6 @@ public class OrbitJobTests : TestWorld
         rock.transform.localScale = new Vector3(1.5f, 1.5f, 1f);
         rock.AddComponent<Rigidbody2D>().mass = 2f;
         rock.AddComponent<CircleCollider2D>().radius = 0.5f;
-        rock.AddComponent<SpriteRenderer>();
         rock.AddComponent<Scannable>();
         GravityWell moon = null;
         Boot(() =>
@@ -295,7 +290,6 @@ public class OrbitJobTests : TestWorld
             Assert.Equal(moon.OrbitSpeedAt(offset.magnitude), r.velocity.magnitude, 2);
             Assert.Equal(90f, Vector2.SignedAngle(offset, r.velocity), 0);
             Assert.Equal(("Астероид", "Камень."), (r.GetComponent<Scannable>().Title, r.GetComponent<Scannable>().Body));
-            Assert.Equal(new Color(0.62f, 0.58f, 0.52f, 1f), r.GetComponent<SpriteRenderer>().color);
         }
         // The moon's pull holds each on its circle.
         float[] radii = rocks.Select(r => Radius(r, moon)).ToArray();

@@ -140,6 +140,7 @@ public class PropsJobTests : TestWorld
         GameObject heavy = Rock("Heavy"), light = Rock("Light"), never = Rock("Never");
         Spawner spawner = Placed("Spawner", Vector2.zero, go =>
             Add<Spawner>(go, ("choices", Choices((heavy, 2f), (light, 1f), (never, 0f), (null, 5f))))).GetComponent<Spawner>();
+        UnityEngine.Random.InitState(7);
         for (int i = 0; i < 600; i++) spawner.Spawn();
         Host.Frame();
 

@@ -84,7 +84,7 @@ public class RadioJobTests : TestWorld
     }
 
     [Fact]
-    public void CuesFireOnTheFirstScanTheirOwnScanAndTheirBodySwallowed()
+    public void CuesFireOnTheFirstScanTheirOwnScanAndTheirWatchedBodySwallowed()
     {
         Scannable wreck = null;
         GameObject junk = null, hole = null;
@@ -94,8 +94,8 @@ public class RadioJobTests : TestWorld
             wreck = new GameObject("Wreck").AddComponent<Scannable>();
             Cue(wreck.gameObject, RadioCue.When.ThisScanned, Tone("Обломок", 0.2f));
             junk = Body("Junk", new Vector2(30f, 0f));
-            Cue(junk, RadioCue.When.Swallowed, Tone("Мусор", 0.2f));
-            hole = Body("Rock", new Vector2(30f, 20f));   // swallowed at once, and the cue keeps silent
+            Host.Set(Cue(new GameObject("Watcher"), RadioCue.When.Swallowed, Tone("Мусор", 0.2f)), "watch", junk);
+            Body("Rock", new Vector2(30f, 20f));   // swallowed at once, and the cue keeps silent
             Add<Deleter>(hole = new GameObject("Hole"), ("radius", 2f)).transform.position = new Vector2(30f, 20f);
         });
 

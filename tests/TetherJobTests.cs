@@ -79,8 +79,6 @@ public class TetherJobTests : TestWorld
         Rigidbody2D hull = ctx.Ship.transform.Find("Hull").GetComponent<Rigidbody2D>();
         Assert.True(hull.velocity.y > 0.5f);
         Assert.True(Vector2.Distance(grapple.transform.position, rock.Body.position) <= joint.distance + 0.01f);
-        rock.Body.velocity = Vector2.zero;
-        hull.velocity = Vector2.zero;
 
         // The wheel: two notches out, then clamped to the catch distance and to twice the range.
         float held = joint.distance;
