@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -9,17 +8,6 @@ using Xunit;
 /// </summary>
 public class BalanceSheetTests : TestWorld
 {
-    /// <summary>
-    /// A sheet row as the serializer fills it.
-    /// </summary>
-    static T Row<T>(params (string field, object value)[] fields) where T : new()
-    {
-        T row = new T();
-        foreach ((string field, object value) in fields)
-            typeof(T).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(row, value);
-        return row;
-    }
-
     static BalanceConfig Sheet()
     {
         BalanceConfig sheet = ScriptableObject.CreateInstance<BalanceConfig>();

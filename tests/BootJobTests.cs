@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -98,10 +97,7 @@ public class BootJobTests : TestWorld
         float distance = 0f;
         ctx = Boot(() =>
         {
-            moon = new GameObject("Moon").AddComponent<GravityWell>();
-            object balance = typeof(GravityWell).GetField("balance", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(moon);
-            FieldInfo kind = balance.GetType().GetField("kind", BindingFlags.Instance | BindingFlags.NonPublic);
-            kind.SetValue(balance, Enum.ToObject(kind.FieldType, 1));
+            moon = Add<GravityWell>(new GameObject("Moon"), ("balance.kind", "Body"));
             distance = moon.BodyRadius * 2f;
             GameObject spawn = new GameObject("ShipSpawn");
             spawn.transform.position = new Vector3(distance, 0f, 0f);

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -13,8 +12,6 @@ using Object = UnityEngine.Object;
 /// </summary>
 public class FlightJobTests : TestWorld
 {
-    const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
-
     /// <summary>
     /// TestWorld's boot, with the ship prefab as these scenes hold it: ShipPhysics on each block,
     /// and whatever <paramref name="ship"/> adds.
@@ -49,14 +46,6 @@ public class FlightJobTests : TestWorld
     static Thruster Jet(ShipRig ship, string name) => ship.GetComponentsInChildren<Thruster>(true).First(t => t.name == name);
 
     static ShipRig Another() => Object.Instantiate(Bootstrapper.Context.Config.ShipPrefab, new Vector3(20f, 0f, 0f), Quaternion.identity);
-
-    /// <summary>A sheet row as the serializer fills it.</summary>
-    static T Row<T>(params (string field, object value)[] fields) where T : new()
-    {
-        T row = new T();
-        foreach ((string field, object value) in fields) typeof(T).GetField(field, Private).SetValue(row, value);
-        return row;
-    }
 
     static void Sheet(string field, object rows)
     {
@@ -263,11 +252,8 @@ public class FlightJobTests : TestWorld
 
     static void Balance(CameraFollow follow, string which, float baseSize, float maxSize)
     {
-        FieldInfo field = typeof(CameraFollow).GetField(which, Private);
-        object balance = Activator.CreateInstance(field.FieldType, true);
-        field.FieldType.GetField("baseSize", Private).SetValue(balance, baseSize);
-        field.FieldType.GetField("maxSize", Private).SetValue(balance, maxSize);
-        Host.Set(follow, which, balance);
+        Host.Set(follow, which + ".baseSize", baseSize);
+        Host.Set(follow, which + ".maxSize", maxSize);
     }
 
     [Fact]

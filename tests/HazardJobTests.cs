@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using TMPro;
 using UnityEngine;
 using Xunit;
@@ -31,13 +30,8 @@ public class HazardJobTests : TestWorld
     static SpriteRenderer Disc(Deleter deleter) => deleter.GetComponentInChildren<SpriteRenderer>(true);
 
     /// <summary>A field row of the balance sheet as the serializer fills it.</summary>
-    static BalanceConfig.FieldBalance Row(string id, bool hole, float radius)
-    {
-        BalanceConfig.FieldBalance row = new BalanceConfig.FieldBalance();
-        foreach ((string field, object value) in new (string, object)[] { ("id", id), ("hasDeleter", hole), ("deleteRadius", radius) })
-            typeof(BalanceConfig.FieldBalance).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(row, value);
-        return row;
-    }
+    static BalanceConfig.FieldBalance FieldRow(string id, bool hole, float radius)
+        => Row<BalanceConfig.FieldBalance>(("id", id), ("hasDeleter", hole), ("deleteRadius", radius));
 
     [Fact]
     public void Job22_ABodyCrossingTheHoleIsSeveredUnjoinedAnnouncedAndRemoved()
@@ -81,7 +75,7 @@ public class HazardJobTests : TestWorld
     public void Job22_TheSheetSetsOrTurnsOffTheHoleAndCrewOnlyTakesOnlyCrewAndRubbish()
     {
         BalanceConfig sheet = ScriptableObject.CreateInstance<BalanceConfig>();
-        Host.Set(sheet, "fields", new[] { Row("pit", true, 2.5f), Row("shut", false, 2.5f) });
+        Host.Set(sheet, "fields", new[] { FieldRow("pit", true, 2.5f), FieldRow("shut", false, 2.5f) });
         Host.AddAsset("BalanceConfig", sheet);
         Deleter pit = Hole(Vector2.zero, ("balanceId", "pit"), ("radius", 1f));
         // A scaled deleter still draws its disc at the hole's world size.

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using TMPro;
 using UnityEngine;
 using Xunit;
@@ -91,10 +90,7 @@ public class MissionJobTests : TestWorld
         GameObject sphere = new GameObject("Moon");
         sphere.transform.position = new Vector2(0f, 1000f);
         sphere.SetActive(false);
-        moon = sphere.AddComponent<GravityWell>();
-        object balance = typeof(GravityWell).GetField("balance", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(moon);
-        FieldInfo kind = balance.GetType().GetField("kind", BindingFlags.Instance | BindingFlags.NonPublic);
-        kind.SetValue(balance, System.Enum.Parse(kind.FieldType, "Body"));   // radius 38.2, pull to 152.9
+        moon = Add<GravityWell>(sphere, ("balance.kind", "Body"));   // radius 38.2, pull to 152.9
         sphere.SetActive(true);
         dome = Add<Scannable>(Marked("Купол", new Vector2(0f, 1040f)));
         signal = Thing("Signal", new Vector2(10f, 1038f), typeof(Scannable)).GetComponent<Scannable>();

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -18,12 +17,7 @@ public class OrbitJobTests : TestWorld
     {
         go.SetActive(false);
         GravityWell well = go.AddComponent<GravityWell>();
-        object values = typeof(GravityWell).GetField("balance", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(well);
-        foreach ((string field, object value) in balance)
-        {
-            FieldInfo info = values.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic);
-            info.SetValue(values, info.FieldType.IsEnum ? System.Enum.Parse(info.FieldType, (string)value) : value);
-        }
+        foreach ((string field, object value) in balance) Host.Set(well, "balance." + field, value);
         go.SetActive(true);
         return well;
     }

@@ -1,4 +1,3 @@
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -27,12 +26,7 @@ public class PhysicsJobTests : TestWorld
         go.SetActive(false);
         go.transform.position = at;
         GravityWell well = go.AddComponent<GravityWell>();
-        object values = typeof(GravityWell).GetField("balance", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(well);
-        foreach ((string field, object value) in balance)
-        {
-            FieldInfo info = values.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic);
-            info.SetValue(values, info.FieldType.IsEnum ? System.Enum.Parse(info.FieldType, (string)value) : value);
-        }
+        foreach ((string field, object value) in balance) Host.Set(well, "balance." + field, value);
         go.SetActive(true);
         return well;
     }

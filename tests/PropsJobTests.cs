@@ -30,13 +30,7 @@ public class PropsJobTests : TestWorld
     static object Choices(params (GameObject prefab, float weight)[] rows)
     {
         Type row = typeof(Spawner).GetNestedType("Choice", BindingFlags.NonPublic);
-        return rows.Select(r =>
-        {
-            object choice = Activator.CreateInstance(row, true);
-            row.GetField("prefab").SetValue(choice, r.prefab);
-            row.GetField("weight").SetValue(choice, r.weight);
-            return choice;
-        }).ToList();
+        return rows.Select(r => Row(row, ("prefab", r.prefab), ("weight", r.weight))).ToList();
     }
 
     /// <summary>A scene object: built inactive, its fields set, then woken, as a scene loads it.</summary>

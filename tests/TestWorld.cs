@@ -41,6 +41,18 @@ public abstract class TestWorld : IDisposable
         return component;
     }
 
+    /// <summary>
+    /// A row of a serialized list, filled the way the serializer fills it.
+    /// </summary>
+    protected static object Row(Type type, params (string field, object value)[] fields)
+    {
+        object row = Activator.CreateInstance(type, true);
+        foreach ((string field, object value) in fields) Host.Set(row, field, value);
+        return row;
+    }
+
+    protected static T Row<T>(params (string field, object value)[] fields) => (T)Row(typeof(T), fields);
+
     protected static GameObject Child(GameObject parent, string name, Vector2 local)
     {
         GameObject go = new GameObject(name);
