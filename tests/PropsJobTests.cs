@@ -145,7 +145,7 @@ public class PropsJobTests : TestWorld
         Spawner empty = Placed("Empty", Vector2.zero, go => Add<Spawner>(go, ("choices", Choices((never, 0f))))).GetComponent<Spawner>();
         empty.Spawn();
         empty.Spawn();
-        Assert.Single(Logs.Where(l => l.StartsWith("[Warning]") && l.Contains("no prefab with a weight above zero")));
+        Assert.Single(Logs, l => l.StartsWith("[Warning]") && l.Contains("no prefab with a weight above zero"));
     }
 
     [Fact]

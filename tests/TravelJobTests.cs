@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using System.Reflection;
 using TMPro;
@@ -20,19 +19,9 @@ public class TravelJobTests : TestWorld
     /// <summary>
     /// The gate's routes as the scene file holds them: rows of the private nested Route class.
     /// </summary>
-    static Array Routes(params (string destination, string scene, float deltaV)[] rows)
-    {
-        Type type = typeof(TransferGate).GetNestedType("Route", BindingFlags.NonPublic);
-        Array routes = Array.CreateInstance(type, rows.Length);
-        for (int i = 0; i < rows.Length; i++)
-        {
-            object route = Activator.CreateInstance(type, true);
-            foreach ((string field, object value) in new (string, object)[] { ("destination", rows[i].destination), ("sceneName", rows[i].scene), ("deltaV", rows[i].deltaV) })
-                type.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(route, value);
-            routes.SetValue(route, i);
-        }
-        return routes;
-    }
+    static object[] Routes(params (string destination, string scene, float deltaV)[] rows)
+        => rows.Select(r => Row(typeof(TransferGate).GetNestedType("Route", BindingFlags.NonPublic),
+            ("destination", r.destination), ("sceneName", r.scene), ("deltaV", r.deltaV))).ToArray();
 
     /// <summary>
     /// Boots a scene whose gate well (radius 20, centred below the spawn) the ship leaves by
@@ -145,13 +134,7 @@ public class TravelJobTests : TestWorld
         // The spawn sits right of a body, so the ship starts on an orbit; a crate lies ahead of it.
         BootContext context = Boot(() =>
         {
-            GameObject moon = new GameObject("Moon");
-            moon.SetActive(false);
-            GravityWell well = moon.AddComponent<GravityWell>();
-            object balance = typeof(GravityWell).GetField("balance", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(well);
-            FieldInfo kind = balance.GetType().GetField("kind", BindingFlags.Instance | BindingFlags.NonPublic);
-            kind.SetValue(balance, Enum.ToObject(kind.FieldType, 1));
-            moon.SetActive(true);
+            GravityWell well = Add<GravityWell>(new GameObject("Moon"), ("balance.kind", "Body"));
             GameObject spawn = new GameObject("ShipSpawn");
             spawn.transform.position = new Vector3(well.BodyRadius * 2f, 0f, 0f);
             Host.Set(spawn.AddComponent<ShipSpawn>(), "orbit", well);
