@@ -106,8 +106,6 @@ namespace UnityEngine
             foreach (Coroutine c in coroutines) c.done = true;
             coroutines.Clear();
         }
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class ScriptableObject : Object
@@ -132,9 +130,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
 
-    public class WaitForFixedUpdate : YieldInstruction { }
-    public class WaitForEndOfFrame : YieldInstruction { }
-
     public abstract class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
@@ -150,20 +145,6 @@ namespace UnityEngine
         public override bool keepWaiting => Time.realtimeSinceStartup < until;
     }
 
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => !predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => predicate();
-    }
-
     /// <summary>A running coroutine: a stack of enumerators and what the top one waits for.</summary>
     public sealed class Coroutine : YieldInstruction
     {
@@ -173,7 +154,6 @@ namespace UnityEngine
         float resumeAt = float.NegativeInfinity;
         Coroutine waitFor;
         int stepFrame = -1;
-        bool fixedWait;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
@@ -182,13 +162,11 @@ namespace UnityEngine
         }
 
         internal bool Runs(IEnumerator routine) => stack.Contains(routine);
-        internal bool WaitsForFixed => fixedWait;
 
         /// <summary>Resumes the coroutine if what it waits for is over.</summary>
-        internal void Tick(bool fixedPhase)
+        internal void Tick()
         {
-            if (done || stepFrame == Time.frameCount && !fixedPhase) return;
-            if (fixedWait != fixedPhase) return;
+            if (done || stepFrame == Time.frameCount) return;
             if (Time.time < resumeAt) return;
             if (waitFor != null && !waitFor.done) return;
             Step();
@@ -199,7 +177,6 @@ namespace UnityEngine
             stepFrame = Time.frameCount;
             resumeAt = float.NegativeInfinity;
             waitFor = null;
-            fixedWait = false;
             while (!done && stack.Count > 0)
             {
                 IEnumerator top = stack.Peek();
@@ -221,7 +198,6 @@ namespace UnityEngine
                 switch (yielded)
                 {
                     case WaitForSeconds wait: resumeAt = Time.time + wait.seconds; return;
-                    case WaitForFixedUpdate _: fixedWait = true; return;
                     case Coroutine other: waitFor = other; return;
                     case IEnumerator nested: stack.Push(nested); continue;
                     default: return;

@@ -21,16 +21,12 @@ namespace UnityEngine
         public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => Write(LogType.Error, message?.ToString() ?? "Null");
         public static void LogError(object message, Object context) => LogError(message);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
 
         public static void LogException(Exception exception)
             => Write(LogType.Exception, $"{exception.GetType().Name}: {exception.Message}", exception.StackTrace ?? "");
 
         public static void LogException(Exception exception, Object context) => LogException(exception);
         public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0f) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color = default, float duration = 0f) { }
     }
 
     public static class Application
@@ -43,7 +39,6 @@ namespace UnityEngine
         public static bool isPlaying => true;
         public static bool isFocused { get; private set; } = true;
         public static int targetFrameRate { get; set; } = -1;
-        public static string productName => "Game";
 
         internal static void Raise(string message, string stackTrace, LogType type) => logMessageReceived?.Invoke(message, stackTrace, type);
 

@@ -145,11 +145,11 @@ namespace UnityEngine
                 if (mb.started && mb.live && !mb.destroyed && Has(mb, message)) Call(mb, message);
         }
 
-        static void TickCoroutines(bool fixedPhase)
+        static void TickCoroutines()
         {
             foreach (MonoBehaviour mb in LiveBehaviours())
                 foreach (Coroutine c in mb.coroutines.ToArray())
-                    if (mb.live || !mb.destroyed && mb.gameObject.activeInHierarchy) c.Tick(fixedPhase);
+                    if (mb.live || !mb.destroyed && mb.gameObject.activeInHierarchy) c.Tick();
         }
 
         /// <summary>OnGUI to every live behaviour that has one, once per event.</summary>
@@ -176,18 +176,16 @@ namespace UnityEngine
                 StartPending();
                 Phase("FixedUpdate");
                 PhysicsWorld.Step(Time.fixedDeltaTime);
-                TickCoroutines(true);
                 Time.EndFixedStep();
             }
 
             StartPending();
             Phase("Update");
-            TickCoroutines(false);
+            TickCoroutines();
             StartPending();
             Phase("LateUpdate");
             GUI.BeginFrame();
             SendGui(new Event { type = EventType.Repaint, mousePosition = Input.GuiPointer });
-            Input.EndFrame();
             RunDestroys();
             SceneManager.LoadPending();
             Time.EndFrame();

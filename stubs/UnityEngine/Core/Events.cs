@@ -23,8 +23,6 @@ namespace UnityEngine.Events
     {
         public List<PersistentCall> m_PersistentCalls = new List<PersistentCall>();
 
-        public int GetPersistentEventCount() => m_PersistentCalls.Count;
-
         /// <summary>Adds a persistent listener, as a scene holds one.</summary>
         public void AddPersistentListener(Object target, string methodName)
             => m_PersistentCalls.Add(new PersistentCall { target = target, methodName = methodName });
@@ -48,8 +46,6 @@ namespace UnityEngine.Events
         [NonSerialized] UnityAction calls;
 
         public void AddListener(UnityAction call) => calls += call;
-        public void RemoveListener(UnityAction call) => calls -= call;
-        public void RemoveAllListeners() => calls = null;
 
         public void Invoke()
         {
@@ -64,8 +60,6 @@ namespace UnityEngine.Events
         [NonSerialized] UnityAction<T0> calls;
 
         public void AddListener(UnityAction<T0> call) => calls += call;
-        public void RemoveListener(UnityAction<T0> call) => calls -= call;
-        public void RemoveAllListeners() => calls = null;
 
         public void Invoke(T0 arg0)
         {

@@ -18,48 +18,33 @@ namespace UnityEngine
         public Vector2 mousePosition { get; set; }
         public Vector2 delta { get; set; }
         public int button { get; set; }
-        public char character { get; set; }
-        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
-        public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag;
-        public void Use() => type = EventType.Used;
     }
 
     public static class Screen
     {
         public static int width => 1920;
         public static int height => 1080;
-        public static float dpi => 96f;
     }
 
     public static class Input
     {
         static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
-        static readonly HashSet<KeyCode> down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
-        static readonly HashSet<KeyCode> nextDown = new HashSet<KeyCode>(), nextUp = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> down = new HashSet<KeyCode>(), nextDown = new HashSet<KeyCode>();
         internal static readonly List<Event> queued = new List<Event>();
         internal static readonly List<Collider2D> clicked = new List<Collider2D>();
-        static Vector2 scrollDelta, nextScroll;
 
         public static Vector3 mousePosition { get; internal set; }
-        public static Vector2 mouseScrollDelta => scrollDelta;
-        public static bool anyKey => held.Count > 0;
-        public static bool anyKeyDown => down.Count > 0;
 
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
-        public static bool GetMouseButton(int button) => held.Contains(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => down.Contains(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => up.Contains(KeyCode.Mouse0 + button);
 
         /// <summary>The pointer in IMGUI coordinates: y runs down from the top.</summary>
         internal static Vector2 GuiPointer => new Vector2(mousePosition.x, Screen.height - mousePosition.y);
 
         internal static void Reset()
         {
-            held.Clear(); down.Clear(); up.Clear(); nextDown.Clear(); nextUp.Clear();
+            held.Clear(); down.Clear(); nextDown.Clear();
             queued.Clear(); clicked.Clear();
-            scrollDelta = nextScroll = Vector2.zero;
             mousePosition = Vector3.zero;
         }
 
@@ -73,7 +58,7 @@ namespace UnityEngine
 
         internal static void Release(KeyCode key)
         {
-            if (held.Remove(key)) nextUp.Add(key);
+            held.Remove(key);
             queued.Add(new Event { type = key >= KeyCode.Mouse0 && key <= KeyCode.Mouse6 ? EventType.MouseUp : EventType.KeyUp,
                 keyCode = key >= KeyCode.Mouse0 ? KeyCode.None : key, button = key >= KeyCode.Mouse0 ? key - KeyCode.Mouse0 : 0,
                 mousePosition = GuiPointer });
@@ -87,7 +72,6 @@ namespace UnityEngine
 
         internal static void Scroll(int notches)
         {
-            nextScroll += new Vector2(0f, notches);
             for (int i = 0; i < System.Math.Abs(notches); i++)
                 queued.Add(new Event { type = EventType.ScrollWheel, delta = new Vector2(0f, notches > 0 ? -3f : 3f), mousePosition = GuiPointer });
         }
@@ -96,8 +80,6 @@ namespace UnityEngine
         internal static void BeginFrame()
         {
             down.Clear(); down.UnionWith(nextDown); nextDown.Clear();
-            up.Clear(); up.UnionWith(nextUp); nextUp.Clear();
-            scrollDelta = nextScroll; nextScroll = Vector2.zero;
             Event[] events = queued.ToArray();
             queued.Clear();
             foreach (Event e in events) Engine.SendGui(e);
@@ -106,8 +88,6 @@ namespace UnityEngine
             foreach (Collider2D hit in hits)
                 if (hit != null) hit.gameObject.SendMessage("OnMouseDown", null, SendMessageOptions.DontRequireReceiver);
         }
-
-        internal static void EndFrame() { }
     }
 
     public enum KeyCode

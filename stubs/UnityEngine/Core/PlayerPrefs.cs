@@ -48,28 +48,8 @@ namespace UnityEngine
         }
 
         public static void SetFloat(string key, float value) => Put(key, value.ToString("R", CultureInfo.InvariantCulture));
-        public static void SetInt(string key, int value) => Put(key, value.ToString(CultureInfo.InvariantCulture));
-        public static void SetString(string key, string value) => Put(key, value);
-        public static bool HasKey(string key) => Values.ContainsKey(key);
 
         public static float GetFloat(string key, float defaultValue = 0f)
             => Values.TryGetValue(key, out string s) && float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out float v) ? v : defaultValue;
-
-        public static int GetInt(string key, int defaultValue = 0)
-            => Values.TryGetValue(key, out string s) && int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out int v) ? v : defaultValue;
-
-        public static string GetString(string key, string defaultValue = "")
-            => Values.TryGetValue(key, out string s) ? s : defaultValue;
-
-        public static void DeleteKey(string key)
-        {
-            if (Values.Remove(key)) Save();
-        }
-
-        public static void DeleteAll()
-        {
-            Values.Clear();
-            Save();
-        }
     }
 }

@@ -16,8 +16,6 @@ namespace UnityEngine.SceneManagement
         public string name => info.TryGetValue(handle, out var i) ? i.name : null;
         public string path => name == null ? null : "Assets/Scenes/" + name + ".unity";
         public bool isLoaded => info.TryGetValue(handle, out var i) && i.loaded;
-        public int buildIndex => SceneManager.builders.Keys.ToList().IndexOf(name);
-        public int handleValue => handle;
         public bool IsValid() => handle != 0;
 
         public GameObject[] GetRootGameObjects()
@@ -42,7 +40,6 @@ namespace UnityEngine.SceneManagement
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
 
-        public static int sceneCount => active.IsValid() ? 1 : 0;
         public static Scene GetActiveScene() => active;
 
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
@@ -92,7 +89,6 @@ namespace UnityEngine.SceneManagement
             try { builders[sceneName](); }
             finally { Engine.BuildingScene = null; }
             Scene.info[scene.handle] = (sceneName, true);
-            Time.levelLoadTime = Time.time;
             foreach (GameObject go in scene.GetRootGameObjects()) Engine.Refresh(go);
             sceneLoaded?.Invoke(scene, LoadSceneMode.Single);
         }

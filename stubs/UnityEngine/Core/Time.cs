@@ -14,8 +14,6 @@ namespace UnityEngine
         public static int frameCount { get; private set; }
         public static float timeScale { get; set; } = 1f;
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
-        public static float timeSinceLevelLoad => time - levelLoadTime;
-        internal static float levelLoadTime;
 
         /// <summary>Inside FixedUpdate Unity reports the fixed step as the frame's delta.</summary>
         public static float deltaTime => inFixedStep ? fixedDelta : scaledDelta;
@@ -26,11 +24,9 @@ namespace UnityEngine
             set => fixedDelta = Mathf.Max(value, 0.0001f);
         }
 
-        public static float fixedUnscaledDeltaTime => fixedDelta;
-
         internal static void Reset()
         {
-            time = unscaledTime = realtimeSinceStartup = unscaledDeltaTime = fixedTime = scaledDelta = levelLoadTime = 0f;
+            time = unscaledTime = realtimeSinceStartup = unscaledDeltaTime = fixedTime = scaledDelta = 0f;
             frameCount = 0;
             timeScale = 1f;
             maximumDeltaTime = 1f / 3f;

@@ -5,8 +5,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum Space { World, Self }
-
     public partial class Transform : Component, IEnumerable
     {
         [NonSerialized] internal Transform parentValue;
@@ -56,18 +54,6 @@ namespace UnityEngine
 
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
-        public int GetSiblingIndex() => parentValue != null ? parentValue.children.IndexOf(this) : 0;
-
-        public void SetSiblingIndex(int index)
-        {
-            if (parentValue == null) return;
-            parentValue.children.Remove(this);
-            parentValue.children.Insert(Math.Clamp(index, 0, parentValue.children.Count), this);
-        }
-
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         /// <summary>This object and every descendant, depth first.</summary>
@@ -146,12 +132,6 @@ namespace UnityEngine
             set { m_LocalScale = value; Moved(); }
         }
 
-        public Vector3 localEulerAngles
-        {
-            get => m_LocalRotation.eulerAngles;
-            set => localRotation = Quaternion.Euler(value);
-        }
-
         public Vector3 position
         {
             get => parentValue == null ? m_LocalPosition : parentValue.TransformPoint(m_LocalPosition);
@@ -172,20 +152,14 @@ namespace UnityEngine
 
         public Vector3 lossyScale => parentValue == null ? m_LocalScale : Mul(parentValue.lossyScale, m_LocalScale);
 
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
+        public Vector3 right => rotation * Vector3.right;
+        public Vector3 up => rotation * Vector3.up;
         public Vector3 forward => rotation * Vector3.forward;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
         {
             m_LocalPosition = parentValue == null ? position : parentValue.InverseTransformPoint(position);
             this.rotation = rotation;
-        }
-
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation)
-        {
-            m_LocalPosition = localPosition;
-            this.localRotation = localRotation;
         }
 
         public Vector3 TransformPoint(Vector3 point)
@@ -200,23 +174,6 @@ namespace UnityEngine
             Vector3 unrotated = Quaternion.Inverse(m_LocalRotation) * (inParent - m_LocalPosition);
             return new Vector3(Div(unrotated.x, m_LocalScale.x), Div(unrotated.y, m_LocalScale.y), Div(unrotated.z, m_LocalScale.z));
         }
-
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-        public Vector3 TransformVector(Vector3 vector) => TransformPoint(vector) - TransformPoint(Vector3.zero);
-        public Vector3 InverseTransformVector(Vector3 vector) => InverseTransformPoint(vector) - InverseTransformPoint(Vector3.zero);
-
-        public void Translate(Vector3 translation, Space relativeTo = Space.Self)
-            => position += relativeTo == Space.World ? translation : TransformDirection(translation);
-
-        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
-        {
-            Quaternion turn = Quaternion.Euler(eulers);
-            if (relativeTo == Space.Self) localRotation = m_LocalRotation * turn;
-            else rotation = turn * rotation;
-        }
-
-        public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(new Vector3(xAngle, yAngle, zAngle));
     }
 
     /// <summary>A Transform for UI; its layout members are in the UI part of the stand-in.</summary>

@@ -79,38 +79,6 @@ namespace UnityEngine
             return (float)(deg + 0.0); // no negative zero
         }
 
-        public static Quaternion AngleAxis(float angle, Vector3 axis)
-        {
-            double mag = Math.Sqrt((double)axis.x * axis.x + (double)axis.y * axis.y + (double)axis.z * axis.z);
-            if (mag < 1e-6) return identity;
-            double half = angle * Mathf.Deg2Rad * 0.5;
-            double s = Math.Sin(half) / mag;
-            return new Quaternion((float)(axis.x * s), (float)(axis.y * s), (float)(axis.z * s), (float)Math.Cos(half));
-        }
-
-        public static Quaternion FromToRotation(Vector3 fromDirection, Vector3 toDirection)
-        {
-            double fx = fromDirection.x, fy = fromDirection.y, fz = fromDirection.z;
-            double tx = toDirection.x, ty = toDirection.y, tz = toDirection.z;
-            double fm = Math.Sqrt(fx * fx + fy * fy + fz * fz), tm = Math.Sqrt(tx * tx + ty * ty + tz * tz);
-            if (fm < 1e-6 || tm < 1e-6) return identity;
-            fx /= fm; fy /= fm; fz /= fm; tx /= tm; ty /= tm; tz /= tm;
-            double dot = fx * tx + fy * ty + fz * tz;
-            if (dot < -0.999999)
-            {
-                // Opposite: half a turn about an axis square to 'from', picked like Moller and Hughes.
-                double rx = 0, ry = 0, rz = 0;
-                if (Math.Abs(fx) < Math.Abs(fy)) { if (Math.Abs(fx) < Math.Abs(fz)) rx = 1; else rz = 1; }
-                else { if (Math.Abs(fy) < Math.Abs(fz)) ry = 1; else rz = 1; }
-                double ax = ry * fz - rz * fy, ay = rz * fx - rx * fz, az = rx * fy - ry * fx;
-                double am = Math.Sqrt(ax * ax + ay * ay + az * az);
-                return new Quaternion((float)(ax / am), (float)(ay / am), (float)(az / am), 0f);
-            }
-            double cx = fy * tz - fz * ty, cy = fz * tx - fx * tz, cz = fx * ty - fy * tx, cw = 1 + dot;
-            double n = Math.Sqrt(cx * cx + cy * cy + cz * cz + cw * cw);
-            return new Quaternion((float)(cx / n), (float)(cy / n), (float)(cz / n), (float)(cw / n));
-        }
-
         public static Quaternion Inverse(Quaternion q)
         {
             float n = Dot(q, q);
@@ -135,29 +103,6 @@ namespace UnityEngine
 
         public Quaternion normalized => Normalize(this);
         public void Normalize() { this = Normalize(this); }
-
-        public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
-
-        public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
-        {
-            a = Normalize(a); b = Normalize(b);
-            double dot = Dot(a, b);
-            if (dot < 0) { b = new Quaternion(-b.x, -b.y, -b.z, -b.w); dot = -dot; }
-            double wa, wb;
-            if (dot > 0.9995)
-            {
-                wa = 1 - t; wb = t;
-            }
-            else
-            {
-                double theta = Math.Acos(Math.Min(dot, 1.0));
-                double sin = Math.Sin(theta);
-                wa = Math.Sin((1 - t) * theta) / sin;
-                wb = Math.Sin(t * theta) / sin;
-            }
-            return Normalize(new Quaternion((float)(wa * a.x + wb * b.x), (float)(wa * a.y + wb * b.y),
-                (float)(wa * a.z + wb * b.z), (float)(wa * a.w + wb * b.w)));
-        }
 
         public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
         {

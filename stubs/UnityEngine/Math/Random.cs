@@ -35,17 +35,5 @@ namespace UnityEngine
             }
         }
 
-        public static Vector3 onUnitSphere
-        {
-            get
-            {
-                double z = rng.NextDouble() * 2.0 - 1.0;
-                double angle = rng.NextDouble() * 2.0 * Math.PI;
-                double r = Math.Sqrt(Math.Max(0.0, 1.0 - z * z));
-                return new Vector3((float)(r * Math.Cos(angle)), (float)(r * Math.Sin(angle)), (float)z);
-            }
-        }
-
-        public static Vector3 insideUnitSphere => onUnitSphere * (float)Math.Pow(rng.NextDouble(), 1.0 / 3.0);
     }
 }

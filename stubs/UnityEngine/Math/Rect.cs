@@ -18,9 +18,6 @@ namespace UnityEngine
 
         public static Rect zero => new Rect(0f, 0f, 0f, 0f);
 
-        public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) =>
-            new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
-
         public Vector2 position
         {
             get => new Vector2(x, y);
@@ -83,9 +80,6 @@ namespace UnityEngine
 
         public bool Contains(Vector3 point) =>
             point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
-
-        public bool Overlaps(Rect other) =>
-            other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
 
         public static bool operator ==(Rect lhs, Rect rhs) =>
             lhs.x == rhs.x && lhs.y == rhs.y && lhs.width == rhs.width && lhs.height == rhs.height;

@@ -28,8 +28,6 @@ namespace UnityEngine
             set { m_ConnectedBody = value; configured = false; }
         }
 
-        public Vector2 reactionForce => impulse / lastDt;
-        public float reactionTorque => angularImpulse / lastDt;
     }
 
     public class AnchoredJoint2D : Joint2D

@@ -61,16 +61,6 @@ namespace UnityEngine
         public bool useTriggers, useLayerMask;
         public LayerMask layerMask;
 
-        public ContactFilter2D NoFilter()
-        {
-            useTriggers = true;
-            useLayerMask = false;
-            layerMask = Physics2D.AllLayers;
-            return this;
-        }
-
-        public void SetLayerMask(LayerMask mask) { layerMask = mask; useLayerMask = true; }
-
         public bool IsFilteringTrigger(Collider2D collider) => !useTriggers && collider.isTrigger;
         public bool IsFilteringLayerMask(GameObject obj) => useLayerMask && (layerMask.value & (1 << obj.layer)) == 0;
 
@@ -96,7 +86,6 @@ namespace UnityEngine
         public Collider2D collider, otherCollider;
 
         public Rigidbody2D rigidbody => collider != null ? collider.attachedRigidbody : null;
-        public Rigidbody2D otherRigidbody => otherCollider != null ? otherCollider.attachedRigidbody : null;
     }
 
     /// <summary>What one side of a contact is told: collider is the other side's, otherCollider its own.</summary>
@@ -109,10 +98,8 @@ namespace UnityEngine
         public Vector2 relativeVelocity { get; internal set; }
 
         public Rigidbody2D rigidbody => collider != null ? collider.attachedRigidbody : null;
-        public Rigidbody2D otherRigidbody => otherCollider != null ? otherCollider.attachedRigidbody : null;
         public GameObject gameObject => rigidbody != null ? rigidbody.gameObject : collider?.gameObject;
         public Transform transform => gameObject?.transform;
-        public int contactCount => contactPoints.Length;
         public ContactPoint2D[] contacts => (ContactPoint2D[])contactPoints.Clone();
         public ContactPoint2D GetContact(int index) => contactPoints[index];
     }

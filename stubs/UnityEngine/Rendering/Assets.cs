@@ -123,14 +123,6 @@ namespace UnityEngine
             return y * w + x;
         }
 
-        public Color GetPixel(int x, int y) { int i = Index(x, y); return i < 0 ? Color.clear : pixels[i]; }
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x >= 0 && y >= 0 && x < w && y < h) pixels[y * w + x] = color;
-        }
-
-        public Color[] GetPixels() => (Color[])pixels.Clone();
-
         public void SetPixels(Color[] colors)
         {
             if (colors == null) return;

@@ -62,7 +62,6 @@ namespace TMPro
             set => m_textAlignment = (TextAlignmentOptions)((int)m_textAlignment & 0xFF | (int)value);
         }
 
-        public TextWrappingModes textWrappingMode { get => m_TextWrappingMode; set => m_TextWrappingMode = value; }
         public bool enableWordWrapping
         {
             get => m_TextWrappingMode == TextWrappingModes.Normal || m_TextWrappingMode == TextWrappingModes.PreserveWhitespace;

@@ -21,7 +21,6 @@ namespace UnityEngine.EventSystems
         public GameObject gameObject;
         public int sortingOrder, index;
         public Vector2 screenPosition;
-        public bool isValid => gameObject != null;
     }
 
     [RequireComponent(typeof(EventSystem))]
@@ -70,13 +69,6 @@ namespace UnityEngine.EventSystems
                     gameObject = hit.graphic.gameObject, sortingOrder = hit.order, index = raycastResults.Count,
                     screenPosition = eventData.position
                 });
-        }
-
-        public bool IsPointerOverGameObject()
-        {
-            List<RaycastResult> hits = new List<RaycastResult>();
-            RaycastAll(new PointerEventData(this) { position = Input.mousePosition }, hits);
-            return hits.Count > 0;
         }
 
         static IEnumerable<Transform> Walk(Transform t)

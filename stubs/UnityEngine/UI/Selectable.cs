@@ -57,8 +57,6 @@ namespace UnityEngine.UI
             set => this.value = Mathf.Lerp(m_MinValue, m_MaxValue, value);
         }
 
-        public virtual void SetValueWithoutNotify(float input) => Set(input, false);
-
         float Clamp(float input)
         {
             float v = Mathf.Clamp(input, Mathf.Min(m_MinValue, m_MaxValue), Mathf.Max(m_MinValue, m_MaxValue));
