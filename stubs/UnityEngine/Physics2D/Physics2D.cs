@@ -100,7 +100,6 @@ namespace UnityEngine
         public Rigidbody2D rigidbody => collider != null ? collider.attachedRigidbody : null;
         public GameObject gameObject => rigidbody != null ? rigidbody.gameObject : collider?.gameObject;
         public Transform transform => gameObject?.transform;
-        public ContactPoint2D[] contacts => (ContactPoint2D[])contactPoints.Clone();
         public ContactPoint2D GetContact(int index) => contactPoints[index];
     }
 }
