@@ -116,8 +116,7 @@ namespace UnityEngine
         {
             ScriptableObject so = (ScriptableObject)Activator.CreateInstance(type, true);
             so.name = "";
-            Engine.CallAssetMessage(so, "Awake");
-            Engine.CallAssetMessage(so, "OnEnable");
+            Engine.WakeAsset(so);
             return so;
         }
     }

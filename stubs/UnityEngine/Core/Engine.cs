@@ -67,7 +67,12 @@ namespace UnityEngine
             if (result is IEnumerator routine && target is MonoBehaviour mb && !mb.destroyed) mb.StartCoroutine(routine);
         }
 
-        internal static void CallAssetMessage(ScriptableObject so, string name) => Call(so, name);
+        /// <summary>What Unity sends a ScriptableObject when it is made or loaded.</summary>
+        internal static void WakeAsset(ScriptableObject so)
+        {
+            Call(so, "Awake");
+            Call(so, "OnEnable");
+        }
 
         static int Order(Type type)
         {
@@ -78,8 +83,6 @@ namespace UnityEngine
 
         internal static bool IsLive(Behaviour b)
             => !b.destroyed && b.enabled && b.gameObject != null && b.gameObject.activeInHierarchy && !b.gameObject.IsAsset;
-
-        static bool Awake(GameObject go) => suspended == 0 && BuildingScene == null && !go.destroyed && !go.IsAsset && go.activeInHierarchy;
 
         /// <summary>Sends Awake, OnEnable or OnDisable as the behaviour's state now asks.</summary>
         internal static void Sync(MonoBehaviour mb)
@@ -289,8 +292,7 @@ namespace UnityEngine
             if (clone is ScriptableObject so)
             {
                 CopyFields(original, clone, new Dictionary<Object, Object>());
-                Call(so, "Awake");
-                Call(so, "OnEnable");
+                WakeAsset(so);
             }
             return clone;
         }

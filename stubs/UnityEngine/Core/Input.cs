@@ -51,17 +51,26 @@ namespace UnityEngine
         internal static void Press(KeyCode key)
         {
             if (held.Add(key)) nextDown.Add(key);
-            queued.Add(new Event { type = key >= KeyCode.Mouse0 && key <= KeyCode.Mouse6 ? EventType.MouseDown : EventType.KeyDown,
-                keyCode = key >= KeyCode.Mouse0 ? KeyCode.None : key, button = key >= KeyCode.Mouse0 ? key - KeyCode.Mouse0 : 0,
-                mousePosition = GuiPointer });
+            Queue(key, true);
         }
 
         internal static void Release(KeyCode key)
         {
             held.Remove(key);
-            queued.Add(new Event { type = key >= KeyCode.Mouse0 && key <= KeyCode.Mouse6 ? EventType.MouseUp : EventType.KeyUp,
-                keyCode = key >= KeyCode.Mouse0 ? KeyCode.None : key, button = key >= KeyCode.Mouse0 ? key - KeyCode.Mouse0 : 0,
-                mousePosition = GuiPointer });
+            Queue(key, false);
+        }
+
+        /// <summary>A key's event, or a mouse button's (which carries no key code).</summary>
+        static void Queue(KeyCode key, bool pressed)
+        {
+            bool mouse = key >= KeyCode.Mouse0 && key <= KeyCode.Mouse6;
+            queued.Add(new Event
+            {
+                type = mouse ? (pressed ? EventType.MouseDown : EventType.MouseUp) : (pressed ? EventType.KeyDown : EventType.KeyUp),
+                keyCode = mouse ? KeyCode.None : key,
+                button = mouse ? key - KeyCode.Mouse0 : 0,
+                mousePosition = GuiPointer
+            });
         }
 
         internal static void Point(Vector2 screen)

@@ -51,8 +51,7 @@ namespace UnityEngine
                 so.name = Path.GetFileName(path);
                 using (JsonDocument doc = JsonDocument.Parse(File.ReadAllText(json)))
                     ReadInto(so, doc.RootElement);
-                Engine.CallAssetMessage(so, "Awake");
-                Engine.CallAssetMessage(so, "OnEnable");
+                Engine.WakeAsset(so);
                 return so;
             }
             if (File.Exists(png) && (type == typeof(Sprite) || type.IsAssignableFrom(typeof(Texture2D))))

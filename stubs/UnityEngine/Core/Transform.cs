@@ -13,9 +13,6 @@ namespace UnityEngine
         Quaternion m_LocalRotation = Quaternion.identity;
         Vector3 m_LocalScale = Vector3.one;
 
-        /// <summary>Raised after this transform's pose is set, so a body can follow it.</summary>
-        [NonSerialized] internal Action poseChanged;
-
         internal Transform() { }
 
         internal void CopyFrom(Transform other)
@@ -27,13 +24,6 @@ namespace UnityEngine
             children.AddRange(other.children);
             foreach (Transform child in children) child.parentValue = this;
             if (parentValue != null) parentValue.children[parentValue.children.IndexOf(other)] = this;
-            poseChanged = other.poseChanged;
-        }
-
-        void Moved()
-        {
-            poseChanged?.Invoke();
-            foreach (Transform child in children) child.Moved();
         }
 
         public Transform parent
@@ -107,7 +97,6 @@ namespace UnityEngine
                 Vector3 ps = p == null ? Vector3.one : p.lossyScale;
                 m_LocalScale = new Vector3(Div(worldScale.x, ps.x), Div(worldScale.y, ps.y), Div(worldScale.z, ps.z));
             }
-            Moved();
             Engine.Refresh(gameObject);
         }
 
@@ -117,19 +106,19 @@ namespace UnityEngine
         public Vector3 localPosition
         {
             get => m_LocalPosition;
-            set { m_LocalPosition = value; Moved(); }
+            set => m_LocalPosition = value;
         }
 
         public Quaternion localRotation
         {
             get => m_LocalRotation;
-            set { m_LocalRotation = value; Moved(); }
+            set => m_LocalRotation = value;
         }
 
         public Vector3 localScale
         {
             get => m_LocalScale;
-            set { m_LocalScale = value; Moved(); }
+            set => m_LocalScale = value;
         }
 
         public Vector3 position
