@@ -197,19 +197,18 @@ public class TransferGate : MonoBehaviour
 
     void Go(Route route)
     {
-        Fuel fuel = CurrentFuel();
-        // Spend is made before the scene check, so a route with no scene name may still take fuel.
-        if (fuel == null || !fuel.Spend(route.DeltaV))
-        {
-            warning = "Не хватает Δv на " + route.Destination + ".";
-            Refresh();
-            return;
-        }
-
         if (string.IsNullOrEmpty(route.SceneName))
         {
             // No destination scene means a gate that does not exist in space.
             Debug.LogWarning($"[Travel] {route.Destination} has no scene.", this);
+            return;
+        }
+
+        Fuel fuel = CurrentFuel();
+        if (fuel == null || !fuel.Spend(route.DeltaV))
+        {
+            warning = "Не хватает Δv на " + route.Destination + ".";
+            Refresh();
             return;
         }
 

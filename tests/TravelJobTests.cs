@@ -92,15 +92,20 @@ public class TravelJobTests : TestWorld
     }
 
     [Fact]
-    public void Job20_AnUnpaidRouteWarnsAndStaysAndEscClosesAndUnfreezes()
+    public void Job20_AnUnpaidRouteOrOneWithNoSceneStaysAndEscClosesAndUnfreezes()
     {
-        BootContext context = BootAtGate(("Марс", "Moon", 99999f));
+        BootContext context = BootAtGate(("Марс", "Moon", 99999f), ("Станция", "", 20f));
         ShipRig first = context.Ship;
         LeaveWell();
         float tank = first.GetComponent<Fuel>().Current;
 
         Tap(KeyCode.Alpha1);
         Assert.Contains("Не хватает Δv на Марс.", List().text);
+        Assert.Equal(tank, first.GetComponent<Fuel>().Current);
+
+        // A route with no scene warns and takes nothing from the tank.
+        Tap(KeyCode.Alpha2);
+        Assert.True(Logged(LogType.Warning, "[Travel] Станция has no scene."));
         Assert.Equal(tank, first.GetComponent<Fuel>().Current);
         Assert.Null(context.CarriedDeltaV);
         Assert.Equal("Test", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
