@@ -143,7 +143,7 @@ public class OrbitJobTests : TestWorld
             // Both at altitude 30 with 0.7 of the circular speed, so both sink well past the band.
             float speed = 0.7f * Mathf.Sqrt(2500f / 40f);
             sturdy = Keeper(new Vector2(300f, 40f), 0f, new Vector2(-speed, 0f), float.PositiveInfinity);
-            // This one's engine joint gives way under its first burn.
+            // This one's engine joint gives way under the keeper's first correction, before it burns.
             loose = Keeper(new Vector2(300f, -40f), 180f, new Vector2(speed, 0f), 1f);
         });
 
@@ -169,7 +169,9 @@ public class OrbitJobTests : TestWorld
         Assert.InRange(starts[0], 6f, 8f);
         Assert.InRange(burnt, 0.15f, 0.19f);
         Assert.True(starts[1] > starts[0] + 6f);
-        Assert.True(loose.nozzle.HasEverThrusted);
+        Assert.False(loose.nozzle.HasEverThrusted);
+        // Three hundred units out, the hulls' mass shapes are what they are at the origin.
+        Assert.False(Logged(LogType.Warning, "zero inertia"));
     }
 
     [Fact]

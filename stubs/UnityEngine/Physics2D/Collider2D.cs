@@ -117,7 +117,8 @@ namespace UnityEngine
             return distance <= max;
         }
 
-        /// <summary>World area, centroid and second moment of area about the centroid.</summary>
+        /// <summary>World area, centroid and second moment of area about the centroid, summed about
+        /// the collider's own position so they do not depend on where it is.</summary>
         internal void MassShape(out float area, out Vector2 centroid, out float moment)
         {
             if (Circle(out Vector2 c, out float r))
@@ -126,7 +127,7 @@ namespace UnityEngine
                 return;
             }
             area = 0f; moment = 0f; centroid = Vector2.zero;
-            Vector2 sum = Vector2.zero;
+            Vector2 origin = transform.position, sum = Vector2.zero;
             float jo = 0f;
             foreach (Vector2[] path in WorldPaths())
             {
@@ -134,7 +135,7 @@ namespace UnityEngine
                 Vector2 s = Vector2.zero;
                 for (int i = 0, k = path.Length - 1; i < path.Length; k = i++)
                 {
-                    Vector2 p = path[k], q = path[i];
+                    Vector2 p = path[k] - origin, q = path[i] - origin;
                     float cross = p.x * q.y - p.y * q.x;
                     a += cross / 2f;
                     s += (p + q) * (cross / 6f);
@@ -144,8 +145,9 @@ namespace UnityEngine
                 area += a; sum += s; jo += j;
             }
             if (area <= 0f) { centroid = transform.position; return; }
-            centroid = sum / area;
-            moment = Mathf.Max(0f, jo - area * centroid.sqrMagnitude);
+            Vector2 local = sum / area;
+            centroid = origin + local;
+            moment = Mathf.Max(0f, jo - area * local.sqrMagnitude);
         }
 
         protected Vector2[] ToWorld(Vector2[] local)
