@@ -42,13 +42,17 @@ static class Program
         Rigidbody2D upper = Block(ship, "2a_body_upper 1", new Vector2(0f, 0.6f), 1f);
         FixedJoint2D joint = upper.gameObject.AddComponent<FixedJoint2D>();
         joint.connectedBody = hull;
+        // The capsule ahead of the muzzle is the camera anchor; it stays with the hull when the
+        // upper block breaks off.
+        Rigidbody2D capsule = Block(ship, "Capsule", new Vector2(0f, 1.2f), 0.5f);
+        capsule.gameObject.AddComponent<FixedJoint2D>().connectedBody = hull;
         Nozzle(hull, "LeftThruster", new Vector2(-0.5f, -0.3f), KeyCode.A, 5f);
         Nozzle(hull, "RightThruster", new Vector2(0.5f, -0.3f), KeyCode.D, 5f);
         Nozzle(hull, "MainThruster", new Vector2(0f, -0.3f), KeyCode.W, 10f);
         Child(upper.gameObject, "Scanner", new Vector2(0f, 0.3f)).AddComponent<Scanner>();
         ship.AddComponent<ShipAssembly>();
         ShipRig rig = ship.AddComponent<ShipRig>();
-        Host.Set(rig, "cameraAnchor", Child(hull.gameObject, "CameraAnchor", Vector2.zero).transform);
+        Host.Set(rig, "cameraAnchor", capsule.transform);
         Host.Set(rig, "cameraSwitchJoints", new[] { joint });
         Host.AddAsset("Ship", ship);
     }

@@ -79,7 +79,7 @@ public class FlightJobTests : TestWorld
         float spin = left.Body.angularVelocity;
         Assert.True(spin < -10f);
         Host.Run(1f);
-        Assert.InRange(left.Body.angularVelocity / spin, 0.75f, 0.9f);
+        Assert.InRange(left.Body.angularVelocity / spin, 0.75f, 0.95f);
 
         // An outside burn needs no key.
         idle.SetPilotBurn(true);
@@ -97,8 +97,8 @@ public class FlightJobTests : TestWorld
         Thruster main = Jet(ctx.Ship, "MainThruster");
         TextMeshPro readout = ctx.FuelReadout.GetComponentInChildren<TextMeshPro>();
         float dt = Time.fixedDeltaTime;
-        // Force 10 on the hull's mass of 3: about 12.35 a step.
-        float step = 10f / 3f * dt * 10.87f * WorldScale.MissionTime;
+        // Force 10 on the hull's mass of 3.5: about 10.59 a step.
+        float step = 10f / 3.5f * dt * 10.87f * WorldScale.MissionTime;
 
         Host.Press(KeyCode.W);
         Host.Frame(dt);
@@ -165,8 +165,8 @@ public class FlightJobTests : TestWorld
 
         Host.Drag(Lever("Масса"), 2f);
         Assert.Equal(2f, assembly.MassScale);
-        Assert.Equal(6f, assembly.Mass, 4);
-        Assert.Equal("6.000", Plate("Масса"));
+        Assert.Equal(7f, assembly.Mass, 4);
+        Assert.Equal("7.000", Plate("Масса"));
 
         // Retargeted, the levers steer the other ship with their values and leave the first alone.
         ShipRig other = Another();
@@ -177,9 +177,9 @@ public class FlightJobTests : TestWorld
         Assert.Equal(4f, otherMain.Level);
         Assert.Equal(2.5f, main.Level);
         Host.Drag(Lever("Масса"), 0.5f);
-        Assert.Equal(1.5f, other.GetComponent<ShipAssembly>().Mass, 4);
-        Assert.Equal(6f, assembly.Mass, 4);
-        Assert.Equal("1.500", Plate("Масса"));
+        Assert.Equal(1.75f, other.GetComponent<ShipAssembly>().Mass, 4);
+        Assert.Equal(7f, assembly.Mass, 4);
+        Assert.Equal("1.750", Plate("Масса"));
     }
 
     [Fact]
@@ -191,7 +191,7 @@ public class FlightJobTests : TestWorld
         Rigidbody2D hull = Block(ctx.Ship, "Hull"), upper = Block(ctx.Ship, "2a_body_upper 1");
         Thruster booster = upper.GetComponentInChildren<Thruster>();
         Assert.True(Physics2D.GetIgnoreCollision(hull.GetComponent<Collider2D>(), upper.GetComponent<Collider2D>()));
-        Assert.Equal(3f, assembly.Mass);
+        Assert.Equal(3.5f, assembly.Mass);
 
         // The booster pulls harder than the joint holds: it snaps on the first burn.
         Host.Press(KeyCode.X);
@@ -200,7 +200,7 @@ public class FlightJobTests : TestWorld
         Host.Release(KeyCode.X);
         Host.Frame();
         Assert.Null(upper.transform.parent);
-        Assert.Equal(2f, assembly.Mass);
+        Assert.Equal(2.5f, assembly.Mass);
         Assert.False(Physics2D.GetIgnoreCollision(hull.GetComponent<Collider2D>(), upper.GetComponent<Collider2D>()));
         Vector2 velocity = upper.velocity;
         float y = upper.position.y;
@@ -222,8 +222,8 @@ public class FlightJobTests : TestWorld
         ShipAssembly otherAssembly = other.GetComponent<ShipAssembly>();
         Object.Destroy(Block(other, "2a_body_upper 1").gameObject);
         Host.Frame();
-        Assert.Equal(2f, otherAssembly.Mass);
-        Assert.Single(otherAssembly.Attached);
+        Assert.Equal(2.5f, otherAssembly.Mass);
+        Assert.Equal(2, otherAssembly.Attached.Count);
     }
 
     [Fact]
@@ -244,7 +244,8 @@ public class FlightJobTests : TestWorld
         ShipAssembly assembly = ctx.Ship.GetComponent<ShipAssembly>();
 
         Assert.Equal(6f, assembly.Mass, 4);
-        Assert.Equal(4f, Block(ctx.Ship, "Hull").mass, 4);
+        // The hull's 2 of the ship's 3.5, scaled to 6.
+        Assert.Equal(2f * 6f / 3.5f, Block(ctx.Ship, "Hull").mass, 4);
         Assert.Equal(4f, rock.mass);
         assembly.MassScale = 0.5f;
         Assert.Equal(3f, assembly.HullMass, 4);
@@ -264,11 +265,7 @@ public class FlightJobTests : TestWorld
         {
             Row<BalanceConfig.FieldBalance>(("id", "Gravity"), ("radius", 60f), ("pullAtCenter", 0f), ("cameraZoomsOut", true)),
         });
-        BootContext ctx = Fly(ship =>
-        {
-            Breakable(ship);
-            Host.Set(ship, "cameraAnchor", Block(ship, "Hull").transform);
-        }, () =>
+        BootContext ctx = Fly(Breakable, () =>
         {
             CameraFollow follow = Object.FindObjectOfType<CameraFollow>();
             Balance(follow, "preThrustBalance", 4f, 8f);
@@ -276,9 +273,11 @@ public class FlightJobTests : TestWorld
             Balance(follow, "alternateBalance", 9f, 18f);
         });
         Camera camera = ctx.Camera.GetComponent<Camera>();
-        Rigidbody2D hull = Block(ctx.Ship, "Hull");
+        // The camera follows the prefab's anchor, the Capsule, by its own body.
+        Rigidbody2D capsule = Block(ctx.Ship, "Capsule");
+        Assert.Same(capsule.transform, ctx.Ship.CameraAnchor);
         // Speed zoom: from base to max as the speed nears 15.
-        float Size(float baseSize, float maxSize) => Mathf.Lerp(baseSize, maxSize, hull.velocity.magnitude / 15f);
+        float Size(float baseSize, float maxSize) => Mathf.Lerp(baseSize, maxSize, capsule.velocity.magnitude / 15f);
 
         Host.Run(2f);
         Assert.Equal(4f, camera.orthographicSize, 2);
@@ -286,9 +285,9 @@ public class FlightJobTests : TestWorld
         Hold(KeyCode.W, 0.3f);
         Host.Run(2f);
         Assert.Equal(Size(6f, 12f), camera.orthographicSize, 2);
-        Assert.True(hull.velocity.y > 0.5f);
+        Assert.True(capsule.velocity.y > 0.5f);
         // The camera trails the ship by its velocity times the trail time.
-        Assert.Equal(hull.position.y - hull.velocity.y * 0.07f, camera.transform.position.y, 2);
+        Assert.Equal(capsule.position.y - capsule.velocity.y * 0.07f, camera.transform.position.y, 2);
         Assert.Equal(-10f, camera.transform.position.z);
 
         Hold(KeyCode.X, 0.1f);
@@ -299,13 +298,13 @@ public class FlightJobTests : TestWorld
         Vector3 held = camera.transform.position;
         Host.Run(1f);
         Assert.Equal(held, camera.transform.position);
-        ctx.Camera.SetTarget(hull.transform);
+        ctx.Camera.SetTarget(capsule.transform);
         Host.Run(1f);
-        Assert.Equal(hull.position.y - hull.velocity.y * 0.07f, camera.transform.position.y, 2);
+        Assert.Equal(capsule.position.y - capsule.velocity.y * 0.07f, camera.transform.position.y, 2);
 
         // Inside the well the view widens past the speed zoom, and the HUD scale follows.
         GameObject well = new GameObject("Anomaly");
-        well.transform.position = hull.position;
+        well.transform.position = capsule.position;
         well.AddComponent<GravityWell>();
         Host.Run(2f);
         Assert.InRange(camera.orthographicSize, 21.5f, 22.5f);

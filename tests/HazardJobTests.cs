@@ -42,11 +42,12 @@ public class HazardJobTests : TestWorld
         List<(GameObject body, bool severed, bool ownOn, bool towOn)> swallowed = new List<(GameObject, bool, bool, bool)>();
         Boot(() =>
         {
-            // The ship spawns at the origin: its upper block (y 0.3 to 0.9) reaches into this hole, the hull not.
-            deleter = Hole(new Vector2(0f, 1.5f), ("radius", 0.7f));
-            underneath = Loose("Core", new Vector2(0f, 1.5f));
+            // The ship spawns at the origin: its upper block (x -0.5 to 0.5, y 0.3 to 0.9) reaches
+            // into this hole from the side, the hull below it and the capsule above it not.
+            deleter = Hole(new Vector2(0.9f, 0.6f), ("radius", 0.45f));
+            underneath = Loose("Core", new Vector2(0.9f, 0.6f));
             underneath.transform.SetParent(deleter.transform, true);
-            kinematic = Loose("Buoy", new Vector2(0.5f, 1.8f), RigidbodyType2D.Kinematic);
+            kinematic = Loose("Buoy", new Vector2(1.1f, 0.7f), RigidbodyType2D.Kinematic);
             tug = Loose("Tug", new Vector2(4f, 1f));
             Deleter.Swallowed += go => swallowed.Add((go, go.GetComponent<ShipComponent>().IsDetached, own.enabled, tow.enabled));
         }, start: false);
@@ -64,11 +65,11 @@ public class HazardJobTests : TestWorld
         Assert.False(ownOn);
         Assert.False(towOn);
         Assert.True(upper == null && own == null && tow == null);
-        Assert.Equal(new[] { "Hull" }, ship.GetComponent<ShipAssembly>().Attached.Select(p => p.name));
+        Assert.Equal(new[] { "Hull", "Capsule" }, ship.GetComponent<ShipAssembly>().Attached.Select(p => p.name));
         Assert.True(tug != null && kinematic != null && underneath != null && ship != null);
-        // The disc is drawn the hole's size: 1.4 across.
+        // The disc is drawn the hole's size: 0.9 across.
         Assert.True(Disc(deleter).enabled);
-        Assert.Equal(1.4f, Disc(deleter).bounds.size.x, 3);
+        Assert.Equal(0.9f, Disc(deleter).bounds.size.x, 3);
     }
 
     [Fact]
@@ -122,10 +123,11 @@ public class HazardJobTests : TestWorld
         Host.Press(KeyCode.W);
         for (int i = 0; i < 600 && Time.timeScale > 0f; i++) Host.Frame();
 
-        // The camera followed up to the edge (the hull clears y 3 at y 3.3) and held there, and
-        // the end came as the anchor left the top of the view, before the four seconds ran out.
+        // The camera followed the capsule, 1.2 ahead of the hull, up to the edge (the hull clears
+        // y 3 at y 3.3) and held there, and the end came as the anchor left the top of the view,
+        // before the four seconds ran out.
         Assert.Equal(0f, Time.timeScale);
-        Assert.InRange(camera.transform.position.y, 3f, 3.4f);
+        Assert.InRange(camera.transform.position.y, 4f, 4.4f);
         Assert.True(camera.WorldToViewportPoint(anchor.position).y > 1f);
         Assert.True(Time.time < 4f);
         TextMeshProUGUI line = ClosingLine();
@@ -143,7 +145,8 @@ public class HazardJobTests : TestWorld
         Transform anchor = Bootstrapper.Context.Ship.CameraAnchor;
         // A short burn: about 1 unit/s upward.
         Hold(KeyCode.W, 0.3f);
-        while (anchor.position.y <= 3.3f) Host.Frame();
+        // The hull leaves the area at y 3.3, the anchor 1.2 ahead of it.
+        while (anchor.position.y <= 4.5f) Host.Frame();
 
         Host.Run(3.8f);
         Assert.Equal(1f, Time.timeScale);
@@ -199,11 +202,12 @@ public class HazardJobTests : TestWorld
         Rigidbody2D[] blocks = other.GetComponentsInChildren<Rigidbody2D>();
         Rigidbody2D host = blocks.OrderBy(b => b.GetInstanceID()).First();
         Assert.Equal(new[] { host }, blocks.Where(b => Threatened(b) != null));
-        // The hull (y -0.3 to 0.3) and the upper block (0.3 to 0.9), 1 wide: centre 0.3 up, to the far corner.
+        // The hull (y -0.3 to 0.3), the upper block (0.3 to 0.9) and the capsule (0.9 to 1.5), 1 wide:
+        // centre 0.6 up, to the far corner.
         ImportantRing ring = host.GetComponent<ImportantRing>();
-        Assert.Equal(Mathf.Sqrt(0.5f * 0.5f + 0.6f * 0.6f), ring.Radius, 4);
+        Assert.Equal(Mathf.Sqrt(0.5f * 0.5f + 0.9f * 0.9f), ring.Radius, 4);
         Transform drawn = GameObject.Find(host.name + " mark").transform;
-        Assert.Equal(host.position.y + 0.3f, drawn.position.y, 3);
+        Assert.Equal(host.position.y + 0.6f, drawn.position.y, 3);
 
         other.Launch(new Vector2(-10f, 0f));
         Host.Frame();

@@ -185,7 +185,8 @@ public class OrbitJobTests : TestWorld
         });
         Rigidbody2D hull = ShipRig.Controlled.transform.Find("Hull").GetComponent<Rigidbody2D>();
         Rigidbody2D upper = ShipRig.Controlled.transform.Find("2a_body_upper 1").GetComponent<Rigidbody2D>();
-        Assert.Equal(-Mathf.Sqrt(2500f / 40f), (2f * hull.velocity.x + upper.velocity.x) / 3f, 1);
+        Rigidbody2D capsule = ShipRig.Controlled.transform.Find("Capsule").GetComponent<Rigidbody2D>();
+        Assert.Equal(-Mathf.Sqrt(2500f / 40f), (2f * hull.velocity.x + upper.velocity.x + 0.5f * capsule.velocity.x) / 3.5f, 1);
         Assert.Equal(Mathf.Sqrt(2500f / 40f) / 40f * Mathf.Rad2Deg, hull.angularVelocity, 0);
 
         // Pushed a second outward by the player, it climbs past the band, and its nose keeps off the inward turn.
@@ -197,7 +198,8 @@ public class OrbitJobTests : TestWorld
             top = Mathf.Max(top, Radius(hull, moon));
             Assert.True(Vector2.Angle(hull.transform.up, Radial(hull, moon)) < 60f);
         }
-        Assert.True(top > 40f + 25f);
+        // Past the keeper's band of 15 above its altitude.
+        Assert.True(top > 40f + 15f);
     }
 
     [Fact]

@@ -304,7 +304,7 @@ public class PropsJobTests : TestWorld
             UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Ship"), new Vector3(3f, 5f, 0f), Quaternion.identity);
         });
         Transform ship = ShipRig.Controlled.transform;
-        Transform hull = ship.Find("Hull"), upper = ship.Find("2a_body_upper 1");
+        Transform hull = ship.Find("Hull"), upper = ship.Find("2a_body_upper 1"), capsule = ship.Find("Capsule");
         // A wide trigger on the steered ship reaches the zone long before its blocks do, and does not count.
         Child(hull.gameObject, "Sensor", Vector2.zero).AddComponent<CircleCollider2D>().radius = 2f;
         hull.Find("Sensor").GetComponent<CircleCollider2D>().isTrigger = true;
@@ -314,9 +314,9 @@ public class PropsJobTests : TestWorld
 
         Host.Press(KeyCode.W);
         for (int i = 0; i < 600 && (Vector2)door.transform.position == closed; i++) Host.Frame();
-        // The upper block's top edge has just crossed the zone's lower edge at 4.5; the hull is still below it.
-        Assert.InRange(upper.position.y + 0.3f, 4.5f, 4.8f);
-        Assert.True(hull.position.y + 0.3f < 4.5f);
+        // The capsule's top edge has just crossed the zone's lower edge at 4.5; the upper block is still below it.
+        Assert.InRange(capsule.position.y + 0.3f, 4.5f, 4.8f);
+        Assert.True(upper.position.y + 0.3f < 4.5f);
         Assert.Equal(closed + new Vector2(3f, 0f), (Vector2)door.transform.position);
 
         Host.Release(KeyCode.W);

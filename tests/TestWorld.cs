@@ -79,7 +79,8 @@ public abstract class TestWorld : IDisposable
 
     /// <summary>
     /// The ship as a prefab, the way the scene's asset holds it: a hull and an upper block joined
-    /// by a FixedJoint2D, Left/Right/Main thrusters (A, D, W), the camera anchor and a Scanner.
+    /// by a FixedJoint2D, Left/Right/Main thrusters (A, D, W), a Scanner, and the Capsule ahead,
+    /// fixed to the hull, that is the camera anchor.
     /// It is registered under "Ship", the path BootConfig.json names.
     /// </summary>
     protected static ShipRig ShipPrefab()
@@ -89,13 +90,14 @@ public abstract class TestWorld : IDisposable
         Rigidbody2D upper = Block(root, "2a_body_upper 1", new Vector2(0f, 0.6f));
         FixedJoint2D joint = upper.gameObject.AddComponent<FixedJoint2D>();
         joint.connectedBody = hull;
+        Rigidbody2D capsule = Block(root, "Capsule", new Vector2(0f, 1.2f), 0.5f);
+        capsule.gameObject.AddComponent<FixedJoint2D>().connectedBody = hull;
         Nozzle(hull, "LeftThruster", new Vector2(-0.5f, -0.3f), KeyCode.A);
         Nozzle(hull, "RightThruster", new Vector2(0.5f, -0.3f), KeyCode.D);
         Nozzle(hull, "MainThruster", new Vector2(0f, -0.3f), KeyCode.W, 10f);
-        GameObject anchor = Child(hull.gameObject, "CameraAnchor", Vector2.zero);
         Child(upper.gameObject, "Scanner", new Vector2(0f, 0.3f)).AddComponent<Scanner>();
         root.AddComponent<ShipAssembly>();
-        ShipRig rig = Add<ShipRig>(root, ("cameraAnchor", anchor.transform), ("cameraSwitchJoints", new[] { joint }));
+        ShipRig rig = Add<ShipRig>(root, ("cameraAnchor", capsule.transform), ("cameraSwitchJoints", new[] { joint }));
         Host.AddAsset("Ship", root);
         return rig;
     }

@@ -220,12 +220,9 @@ public class TetherJobTests : TestWorld
         Assert.Equal(before - 4f, joint.distance, 0);
         Assert.True(Physics2D.GetIgnoreCollision(hull, barrel.GetComponent<Collider2D>()));
 
-        // Reeled in to the nose it hangs outside the catch distance of the ship's centre; a burn
-        // forward brings the centre onto it: caught, counted, its Δv granted, the body gone.
+        // Reeled in to the nose, with the ship at rest, it comes within the catch distance of the
+        // ship's centre, the Capsule: caught, counted, its Δv granted, the body gone.
         Host.Run(1f);
-        Assert.Equal(0, ctx.Cargo.Count);
-        Hold(KeyCode.W, 1f);
-        Host.Frame();
         Assert.True(barrel == null);
         Assert.Equal(4, ctx.Cargo.Count);
         Assert.True(tank.Current > fuel + 4000f);
@@ -241,7 +238,6 @@ public class TetherJobTests : TestWorld
         // Caught, the crate snaps to its dock, counts nothing and never latches again.
         Tap(KeyCode.E);
         Host.Run(2f);
-        Hold(KeyCode.W, 1f);
         Assert.Equal((Vector2)home.position, crate.Body.position);
         Assert.Equal(RigidbodyType2D.Kinematic, crate.Body.bodyType);
         Assert.False(crate.CanLatch);

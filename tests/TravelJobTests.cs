@@ -24,7 +24,8 @@ public class TravelJobTests : TestWorld
             ("destination", r.destination), ("sceneName", r.scene), ("deltaV", r.deltaV))).ToArray();
 
     /// <summary>
-    /// Boots a scene whose gate well (radius 20, centred below the spawn) the ship leaves by
+    /// Boots a scene whose gate well (radius 20, centred below the spawn, with the ship's anchor
+    /// 1.2 above it inside) the ship leaves by
     /// holding W, with a second scene "Moon" whose spawn sits elsewhere.
     /// </summary>
     BootContext BootAtGate(params (string destination, string scene, float deltaV)[] routes)
@@ -37,7 +38,7 @@ public class TravelJobTests : TestWorld
         BootContext context = Boot(() =>
         {
             GameObject gate = new GameObject("Earth gate");
-            gate.transform.position = new Vector3(0f, -19f, 0f);
+            gate.transform.position = new Vector3(0f, -18f, 0f);
             Add<TransferGate>(gate, ("routes", Routes(routes)));
         });
         context.Cargo.Add(3);
