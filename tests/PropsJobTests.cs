@@ -49,9 +49,10 @@ public class PropsJobTests : TestWorld
     {
         GameObject rock = Rock();
         Image cover = null;
+        GameObject launcher = null;
         Boot(() =>
         {
-            Placed("Launcher", new Vector2(-4f, 2f), go =>
+            launcher = Placed("Launcher", new Vector2(-4f, 2f), go =>
             {
                 go.transform.rotation = Quaternion.Euler(0f, 0f, 90f);
                 go.AddComponent<BoxCollider2D>().size = Vector2.one;
@@ -95,6 +96,25 @@ public class PropsJobTests : TestWorld
 
         Host.Run(2f);
         Assert.Equal(4, Spawned().Count);
+
+        // The lever board as ThrustLevers lays it out: four columns 120 wide and 18 apart, 28 in from
+        // the bottom right; each lever is the top 240 of its column, above a 6 gap, the 22-high caption,
+        // a 6 gap and the value plate (the art's aspect at the column's width).
+        Rect plate = Resources.Load<Sprite>("UI/Panels/ButtonOutline").rect;
+        float leverY = 28f + 120f * plate.height / plate.width + 6f + 22f + 6f + 240f / 2f;
+        void ClickLauncherAt(float x)   // the click reaches the spawner through its collider, so it goes under the pointer
+        {
+            launcher.transform.position = (Vector2)Camera.main.ScreenToWorldPoint(new Vector3(x, leverY));
+            Host.Click(new Vector2(x, leverY));
+            Host.Frame();
+        }
+        for (int i = 0; i < 4; i++)
+        {
+            ClickLauncherAt(Screen.width - 28f - 60f - i * (120f + 18f));
+            Assert.Equal(4, Spawned().Count);
+        }
+        ClickLauncherAt(Screen.width - 28f - 4 * 120f - 3 * 18f - 40f);
+        Assert.Equal(5, Spawned().Count);
     }
 
     [Fact]

@@ -42,7 +42,7 @@ namespace UnityEngine.EventSystems
         void OnDisable() => live.Remove(this);
 
         /// <summary>Active raycast-target graphics on screen-space canvases with a GraphicRaycaster
-        /// whose screen rectangle holds the position, topmost first.</summary>
+        /// whose screen rectangle, after the layout pass, holds the position, topmost first.</summary>
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
         {
             raycastResults.Clear();
@@ -50,6 +50,7 @@ namespace UnityEngine.EventSystems
             foreach (GameObject go in Engine.objects.ToArray())
             {
                 if (go.destroyed || go.IsAsset || !go.activeInHierarchy || go.transform.parent != null) continue;
+                LayoutGroup.Run(go.transform);
                 int draw = 0;
                 foreach (Transform t in Walk(go.transform))
                 {
