@@ -18,7 +18,7 @@ namespace UnityEngine
 
     public partial class Object
     {
-        static int nextId;
+        internal static int nextId;
 
         [NonSerialized] internal int id = ++nextId;
         [NonSerialized] internal bool destroyed;
