@@ -148,6 +148,14 @@ public abstract class TestWorld : IDisposable
         Host.Frame();
     }
 
+    protected static void Tap(KeyCode key)
+    {
+        Host.Press(key);
+        Host.Frame();
+        Host.Release(key);
+        Host.Frame();
+    }
+
     protected static void Hold(KeyCode key, float seconds)
     {
         Host.Press(key);

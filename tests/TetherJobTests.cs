@@ -23,14 +23,6 @@ public class TetherJobTests : TestWorld
         return Add<TetherPoint>(go, fields);
     }
 
-    static void Tap(KeyCode key)
-    {
-        Host.Press(key);
-        Host.Frame();
-        Host.Release(key);
-        Host.Frame();
-    }
-
     /// <summary>The key of the aim ("Tether aim") or of the release marker ("Tether release").</summary>
     static Transform Key(string marker) => GameObject.Find(marker).transform.Find("Key");
 

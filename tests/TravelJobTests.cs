@@ -56,14 +56,6 @@ public class TravelJobTests : TestWorld
         Host.Frame();
     }
 
-    static void Tap(KeyCode key)
-    {
-        Host.Press(key);
-        Host.Frame();
-        Host.Release(key);
-        Host.Frame();
-    }
-
     [Fact]
     public void Job20_LeavingTheWellOpensTheRoutesAndADigitCarriesTheRestToTheRoutesScene()
     {
