@@ -144,7 +144,7 @@ namespace UnityEngine
                 if (a < 0f) { a = -a; s = -s; j = -j; }
                 area += a; sum += s; jo += j;
             }
-            if (area <= 0f) { centroid = transform.position; return; }
+            if (area <= 0f) { centroid = origin; return; }
             Vector2 local = sum / area;
             centroid = origin + local;
             moment = Mathf.Max(0f, jo - area * local.sqrMagnitude);
