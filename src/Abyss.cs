@@ -32,6 +32,7 @@ public class Abyss : MonoBehaviour {
     float leftAt;
     ShipRig watched;
     ShipRig leftShip;
+    Mesh border;
 
     void OnEnable() {
         if (warnedTrigger)
@@ -45,6 +46,12 @@ public class Abyss : MonoBehaviour {
 
     void Awake() {
         BuildBorder();
+    }
+
+    // DontSave keeps unused-asset cleanup off the border mesh, so it goes with its abyss.
+    void OnDestroy() {
+        if (border != null)
+            Destroy(border);
     }
 
     void Update() {
@@ -189,6 +196,7 @@ public class Abyss : MonoBehaviour {
         var mesh = BorderMesh(box);
         mesh.hideFlags = HideFlags.DontSave;   // just as transient as the GameObject
         filter.sharedMesh = mesh;
+        border = mesh;
         renderer.sharedMaterial = material;
         renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
         renderer.receiveShadows = false;

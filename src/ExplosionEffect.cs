@@ -72,4 +72,10 @@ public class ExplosionEffect : MonoBehaviour
         ringMaterial.SetFloat(NoiseTimeId, ringTimer * noiseScrollSpeed);
         ringMaterial.SetFloat(DissolveId, t);
     }
+
+    void OnDestroy()
+    {
+        // The renderer's own material copy is not freed with the object.
+        if (ringMaterial != null) Destroy(ringMaterial);
+    }
 }

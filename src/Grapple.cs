@@ -302,8 +302,14 @@ public class Grapple : MonoBehaviour
     /// </summary>
     private void PayLine(int notches)
     {
-        Rope rope = Newest();
-        if (rope == null || rope.Joint == null || rope.Point == null || rope.Point.Collectible) return;
+        // A newer rope still flying or reeling a collectible is passed over for an older held one.
+        Rope rope = null;
+        for (int slot = ropes.Length - 1; slot >= 0 && rope == null; slot--)
+        {
+            Rope held = ropes[slot];
+            if (held != null && held.Joint != null && held.Point != null && !held.Point.Collectible) rope = held;
+        }
+        if (rope == null) return;
 
         float length = rope.HoldLength + notches * WheelStep;
         // The hold length stays between catchDistance and twice the range. Example: range 22 caps

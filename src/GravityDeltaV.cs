@@ -136,13 +136,16 @@ public class GravityDeltaV : MonoBehaviour
         // at it and this body's later ShowPip calls do nothing.
         TrackingPip handed = pip;
         pip = null;
+        // A pip the next body already shows gives way to the handed one.
+        if (next.pip != null)
+        {
+            Destroy(next.pip.gameObject);
+        }
         next.pip = handed;
         next.pipShown = true;
         handed.SetCenter(center);
-        if (source != null)
-        {
-            handed.SetSource(source);
-        }
+        // Without a source the pip reads the next body's own DeltaV, as ShowPip's default does.
+        handed.SetSource(source ?? (() => next.DeltaV));
         if (aim != null)
         {
             handed.SetAim(aim);
@@ -195,8 +198,8 @@ public class GravityDeltaV : MonoBehaviour
         {
             Rigidbody2D member = shipBodies[i];
             // Bodies detached from the ship stay in the array, so they are skipped by hierarchy
-            // instead of being removed.
-            if (member == null || !member.transform.IsChildOf(transform))
+            // instead of being removed; a body switched off counts only while it is active.
+            if (member == null || !member.transform.IsChildOf(transform) || !member.gameObject.activeInHierarchy)
             {
                 continue;
             }
@@ -221,7 +224,8 @@ public class GravityDeltaV : MonoBehaviour
         {
             return;
         }
-        if (fieldAcceleration.sqrMagnitude <= 1e-6f)
+        // The release threshold is tested on the mean, as for a single body, not on the sum.
+        if ((fieldAcceleration / totalMass).sqrMagnitude <= 1e-6f)
         {
             DeltaV = Vector2.zero;
         }

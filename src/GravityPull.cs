@@ -91,6 +91,8 @@ public class GravityPull : MonoBehaviour
     {
         // Clears state left from a previous play session when domain reload is disabled.
         pending.Clear();
+        // The hidden runner outlives a play session, so the old one goes before a new one is made.
+        if (runner != null) Destroy(runner.gameObject);
         runner = null;
     }
 

@@ -516,7 +516,7 @@ public class GravityWell : MonoBehaviour
                 var points = polygon.GetPath(path);
                 for (int p = 0; p < points.Length; p++)
                 {
-                    sum += Vector2.Distance(origin, transform.TransformPoint(points[p]));
+                    sum += Vector2.Distance(origin, transform.TransformPoint(points[p] + polygon.offset));
                     n++;
                 }
             }

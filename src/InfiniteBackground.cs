@@ -95,6 +95,9 @@ public class InfiniteBackground : MonoBehaviour
         // with its object.
         if(quadMesh != null)
             Destroy(quadMesh);
+        // So is the renderer's material instance.
+        if(mat != null)
+            Destroy(mat);
     }
 
     private void LateUpdate()

@@ -215,8 +215,9 @@ public class MainMenu : MonoBehaviour
         // Reuses any event system already in the scene, since a second one would compete with it.
         if (EventSystem.current != null) return;
         var es = new GameObject("EventSystem");
-        // Parented to the menu, so it goes away with it when the fallback destroys this object.
-        es.transform.SetParent(transform, false);
+        // Parented beside the menu, under the boot root, so hiding the menu at start leaves it
+        // running for the interface that follows.
+        es.transform.SetParent(transform.parent, false);
         es.AddComponent<EventSystem>();
         es.AddComponent<StandaloneInputModule>();
     }
@@ -248,7 +249,8 @@ public class MainMenu : MonoBehaviour
         Stretch(dim);
 
         var image = dim.gameObject.AddComponent<Image>();
-        image.color = Color.black;
+        // Half black, so the frozen game still shows through behind the menu.
+        image.color = new Color(0f, 0f, 0f, 0.5f);
 
         // Catches clicks so they don't reach anything behind the menu.
         image.raycastTarget = true;

@@ -257,11 +257,11 @@ public class OrbitKeep : MonoBehaviour
         for (var i = 0; i < hull.Count; i++)
         {
             var piece = hull[i];
-            var centerOffset = (Vector2)piece.worldCenterOfMass - pivot;
+            var centerOffset = piece.position - pivot;
             var rotated = new Vector2(cos * centerOffset.x - sin * centerOffset.y, sin * centerOffset.x + cos * centerOffset.y);
-            // Moves each body so its centre of mass lands on the rotated spot; its pivot alone
-            // would shift the hull.
-            piece.position += (pivot + rotated) - (Vector2)piece.worldCenterOfMass;
+            // Moves each body's pivot to the rotated spot and turns it by the same angle, so its
+            // centre of mass, wherever it sits on the body, turns with the hull.
+            piece.position = pivot + rotated;
             piece.rotation += degrees;
             // Spin is cleared; Impose sets it again where needed.
             piece.angularVelocity = 0f;

@@ -163,10 +163,12 @@ public class RadioSpeaker : MonoBehaviour {
                 if (line == null || source == null)
                     continue;
 
-                // Clips that load on demand are asked to load here before length and GetData are
-                // read.
+                // Clips that load on demand are asked to load here, and waited for, before length
+                // and GetData are read.
                 if (line.loadState != AudioDataLoadState.Loaded)
                     line.LoadAudioData();
+                while (line.loadState == AudioDataLoadState.Loading)
+                    yield return null;
 
                 if (line.length <= 0f) {
                     Debug.LogWarning("[Radio] " + line.name + " has no length, so it was skipped.");

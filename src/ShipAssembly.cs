@@ -172,8 +172,8 @@ public class ShipAssembly : MonoBehaviour
 
         var balance = BalanceConfig.Current;
 
-        // A missing config, a missing row or a negative sheet value leaves the masses as authored.
-        if(balance == null || !balance.Mass(balanceId, out float sheet) || sheet < 0f)
+        // A missing config, a missing row or a zero or negative sheet value leaves the masses as authored.
+        if(balance == null || !balance.Mass(balanceId, out float sheet) || sheet <= 0f)
             return 1f;
 
         // Example: sheet 50 over snapshots summing to 20 gives a factor of 2.5.

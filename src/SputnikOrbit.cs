@@ -133,18 +133,21 @@ public class SputnikOrbit : MonoBehaviour
             var half = box.size * 0.5f;
             var x = Mathf.Abs(box.offset.x) + half.x;
             var y = Mathf.Abs(box.offset.y) + half.y;
-            // Worst corner of the offset box, assuming the box can sit anywhere around the origin.
-            return new Vector2(x, y).magnitude;
+            // Worst corner of the offset box, assuming the box can sit anywhere around the origin,
+            // at the hull's scale.
+            return Vector2.Scale(new Vector2(x, y), hull.transform.lossyScale).magnitude;
         }
         if (hull is PolygonCollider2D poly)
         {
             var reach = 0f;
             for (var p = 0; p < poly.pathCount; p++)
                 foreach (var v in poly.GetPath(p))
-                    reach = Mathf.Max(reach, (v + poly.offset).magnitude);
+                    reach = Mathf.Max(reach, Vector2.Scale(v + poly.offset, hull.transform.lossyScale).magnitude);
             return reach;
         }
-        return hull.bounds.extents.magnitude;
+        // The bounds' far corner, measured from the hull origin rather than the bounds' centre.
+        var fromOrigin = (Vector2)hull.bounds.center - body.position;
+        return new Vector2(Mathf.Abs(fromOrigin.x) + hull.bounds.extents.x, Mathf.Abs(fromOrigin.y) + hull.bounds.extents.y).magnitude;
     }
 
     void Aim(Vector2 inward)

@@ -51,7 +51,7 @@ public static class WorldScale
 
     public static string FormatMissionDistance(float units)
     {
-        return FormatMeters(ToMeters(units) * MissionTime);
+        return FormatMeters(ToMeters(units) * MissionScale);
     }
 
     public static string FormatSpeed(float unitsPerSecond)

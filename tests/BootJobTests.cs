@@ -143,6 +143,13 @@ public class BootJobTests : TestWorld
         Boot(start: false);
         Assert.Equal(0.7f, VolumeSlider().value);
         Assert.Equal(0.7f, AudioListener.volume);
+
+        // Without the levers' art the menu brings the event system, and it stays live after Start.
+        Host.Reset();
+        Host.AddAsset("UI/Panels/PanelTall", null);
+        Boot();
+        Assert.True(MainMenu.Started);
+        Assert.NotNull(UnityEngine.EventSystems.EventSystem.current);
     }
 
     [Fact]

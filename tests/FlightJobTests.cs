@@ -249,6 +249,12 @@ public class FlightJobTests : TestWorld
         Assert.Equal(4f, rock.mass);
         assembly.MassScale = 0.5f;
         Assert.Equal(3f, assembly.HullMass, 4);
+
+        // A row of no mass leaves the hull as authored.
+        Host.Reset();
+        Sheet("masses", new[] { Row<BalanceConfig.MassBalance>(("id", "ship"), ("mass", 0f)) });
+        ctx = Fly(ship => Host.Set(ship.GetComponent<ShipAssembly>(), "balanceId", "ship"));
+        Assert.Equal(3.5f, ctx.Ship.GetComponent<ShipAssembly>().Mass, 4);
     }
 
     static void Balance(CameraFollow follow, string which, float baseSize, float maxSize)

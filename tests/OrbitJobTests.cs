@@ -80,7 +80,7 @@ public class OrbitJobTests : TestWorld
     public void Job33_TheSputnikIsParkedJustOutsideTheInfluenceAtOrbitSpeedAndHeldThereByItsThruster()
     {
         GravityWell moon = null;
-        Rigidbody2D hull = null;
+        Rigidbody2D hull = null, big = null;
         Thruster nozzle = null;
         Boot(() =>
         {
@@ -91,10 +91,22 @@ public class OrbitJobTests : TestWorld
             loader.AddComponent<BoxCollider2D>().size = new Vector2(2f, 1f);
             nozzle = Add<Thruster>(Child(loader, "Nozzle", new Vector2(0f, -0.5f)), ("thrustForce", 5f));
             loader.AddComponent<SputnikOrbit>();
+
+            // The same box scaled twice.
+            GameObject scaled = new GameObject("Scaled");
+            scaled.transform.position = new Vector2(175f, 0f);
+            scaled.transform.localScale = new Vector3(2f, 2f, 1f);
+            big = scaled.AddComponent<Rigidbody2D>();
+            scaled.AddComponent<BoxCollider2D>().size = new Vector2(2f, 1f);
+            Add<Thruster>(Child(scaled, "Nozzle", new Vector2(0f, -0.5f)), ("thrustForce", 5f));
+            scaled.AddComponent<SputnikOrbit>();
         });
 
         // Influence 40, the box's corner 1.118 and the pad 1; √(g R² / r) = √(1000 / 42.118).
         float target = 40f + Mathf.Sqrt(1.25f) + 1f;
+        // Scaled twice, the corner reaches 2.236.
+        Assert.Equal(target + Mathf.Sqrt(1.25f), Vector2.Distance(big.position, moon.transform.position), 1);
+        UnityEngine.Object.Destroy(big.gameObject);
         Vector2 radial = Radial(hull, moon);
         Assert.Equal(target, Radius(hull, moon), 1);
         Assert.Equal(Mathf.Sqrt(1000f / target), hull.velocity.magnitude, 2);
@@ -172,6 +184,19 @@ public class OrbitJobTests : TestWorld
         Assert.False(loose.nozzle.HasEverThrusted);
         // Three hundred units out, the hulls' mass shapes are what they are at the origin.
         Assert.False(Logged(LogType.Warning, "zero inertia"));
+
+        // From rest, a keeper whose engine carries its mass off its pivot turns onto the radial in one piece.
+        Host.Reset();
+        (OrbitKeep keep, Thruster nozzle, ShipComponent engine) still = default;
+        Boot(() =>
+        {
+            Moon(new Vector2(300f, 0f), 10f, 25f, 100f);
+            still = Keeper(new Vector2(340f, 0f), 0f, Vector2.zero, float.PositiveInfinity);
+            still.engine.Body.centerOfMass = new Vector2(0.4f, 0f);
+        });
+        Rigidbody2D stillHull = still.keep.transform.Find("Hull").GetComponent<Rigidbody2D>();
+        Assert.Equal(90f, Mathf.Abs(stillHull.rotation), 0);
+        Assert.Equal(0.6f, Vector2.Distance(stillHull.position, still.engine.Body.position), 3);
     }
 
     [Fact]

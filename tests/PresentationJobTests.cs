@@ -41,6 +41,39 @@ public class PresentationJobTests : TestWorld
         pull = new Vector2(0f, 0.01f);
         Host.Frame();
         Assert.False(label.enabled);
+
+        // A loose rock in a field (8 at its centre) gets a pip of its Δv; handed on with no source,
+        // the pip reads the next body's own Δv, none, and hides.
+        GravityDeltaV.UseStyle(new PipStyle());
+        new GameObject("Crater").AddComponent<GravityWell>();
+        GameObject rock = new GameObject("Rock");
+        rock.transform.position = new Vector3(5f, 0f, 0f);
+        rock.AddComponent<CircleCollider2D>().radius = 0.5f;
+        rock.AddComponent<Rigidbody2D>();
+        Host.Frame();
+        Host.Frame();
+        Assert.True(Label(rock.GetComponent<GravityDeltaV>().Pip).enabled);
+        GravityDeltaV next = new GameObject("Next").AddComponent<GravityDeltaV>();
+        rock.GetComponent<GravityDeltaV>().HandPipTo(next, next.transform, null, null);
+        Host.Frame();
+        Assert.False(Label(next.Pip).enabled);
+
+        // A ship of 3.5 whose mean field is under 0.001 counts as released, however heavy it is.
+        GameObject faint = new GameObject("Faint");
+        faint.SetActive(false);
+        faint.transform.position = new Vector3(100f, 0f, 0f);
+        Host.Set(faint.AddComponent<GravityWell>(), "balance.pullAtCenter", 0.0009f);
+        faint.SetActive(true);
+        GameObject heavy = new GameObject("Heavy");
+        heavy.transform.position = new Vector3(105f, 0f, 0f);
+        Block(heavy, "Hull", Vector2.zero, 2f);
+        Block(heavy, "Engine", new Vector2(0f, -0.6f), 1.5f);
+        heavy.AddComponent<ShipAssembly>();
+        GravityDeltaV heavyGravity = heavy.AddComponent<GravityDeltaV>();
+        Host.Frame();
+        Host.Frame();
+        Assert.NotNull(heavy.GetComponentInChildren<GravityPull>());
+        Assert.Equal(Vector2.zero, heavyGravity.DeltaV);
     }
 
     [Fact]
@@ -58,7 +91,8 @@ public class PresentationJobTests : TestWorld
 
         TextMeshPro first = Label(guide.transform.Find("[HUD] Станция"));
         TextMeshPro second = Label(guide.transform.Find("[HUD] Восток"));
-        Assert.Equal("Станция\n" + WorldScale.FormatMissionDistance(10f), first.text);
+        // 10 units at 10.87 m and the mission scale of 418, shown as a tenth.
+        Assert.Equal("Станция\n4544 м", first.text);
         // The style's ring is 3 and the label sits 2.4 past it; the second pip yields one step of 2.2.
         Assert.Equal(3f + 2.4f, first.transform.position.magnitude, 3);
         Assert.Equal(3f + 2.2f + 2.4f, second.transform.position.magnitude, 3);
