@@ -10,16 +10,6 @@ using Xunit;
 /// </summary>
 public class HazardJobTests : TestWorld
 {
-    static Rigidbody2D Loose(string name, Vector2 at, RigidbodyType2D type = RigidbodyType2D.Dynamic)
-    {
-        GameObject go = new GameObject(name);
-        go.transform.position = at;
-        go.AddComponent<CircleCollider2D>().radius = 0.5f;
-        Rigidbody2D body = go.AddComponent<Rigidbody2D>();
-        body.bodyType = type;
-        return body;
-    }
-
     static Deleter Hole(Vector2 at, params (string field, object value)[] fields)
     {
         GameObject go = new GameObject("Deleter");
@@ -47,7 +37,8 @@ public class HazardJobTests : TestWorld
             deleter = Hole(new Vector2(0.9f, 0.6f), ("radius", 0.45f));
             underneath = Loose("Core", new Vector2(0.9f, 0.6f));
             underneath.transform.SetParent(deleter.transform, true);
-            kinematic = Loose("Buoy", new Vector2(1.1f, 0.7f), RigidbodyType2D.Kinematic);
+            kinematic = Loose("Buoy", new Vector2(1.1f, 0.7f));
+            kinematic.bodyType = RigidbodyType2D.Kinematic;
             tug = Loose("Tug", new Vector2(4f, 1f));
             Deleter.Swallowed += go => swallowed.Add((go, go.GetComponent<ShipComponent>().IsDetached, own.enabled, tow.enabled));
         }, start: false);

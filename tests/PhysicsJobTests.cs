@@ -7,16 +7,6 @@ using Xunit;
 /// </summary>
 public class PhysicsJobTests : TestWorld
 {
-    static Rigidbody2D Loose(string name, Vector2 at, float mass)
-    {
-        GameObject go = new GameObject(name);
-        go.transform.position = at;
-        go.AddComponent<CircleCollider2D>().radius = 0.5f;
-        Rigidbody2D body = go.AddComponent<Rigidbody2D>();
-        body.mass = mass;
-        return body;
-    }
-
     /// <summary>
     /// A well with its nested balance filled the way the serializer fills it, then woken.
     /// </summary>

@@ -46,15 +46,13 @@ public class PresentationJobTests : TestWorld
         // the pip reads the next body's own Δv, none, and hides.
         GravityDeltaV.UseStyle(new PipStyle());
         new GameObject("Crater").AddComponent<GravityWell>();
-        GameObject rock = new GameObject("Rock");
-        rock.transform.position = new Vector3(5f, 0f, 0f);
-        rock.AddComponent<CircleCollider2D>().radius = 0.5f;
-        rock.AddComponent<Rigidbody2D>();
+        Rigidbody2D rock = Loose("Rock", new Vector2(5f, 0f));
         Host.Frame();
         Host.Frame();
-        Assert.True(Label(rock.GetComponent<GravityDeltaV>().Pip).enabled);
+        GravityDeltaV rockGravity = rock.GetComponent<GravityDeltaV>();
+        Assert.True(Label(rockGravity.Pip).enabled);
         GravityDeltaV next = new GameObject("Next").AddComponent<GravityDeltaV>();
-        rock.GetComponent<GravityDeltaV>().HandPipTo(next, next.transform, null, null);
+        rockGravity.HandPipTo(next, next.transform, null, null);
         Host.Frame();
         Assert.False(Label(next.Pip).enabled);
 

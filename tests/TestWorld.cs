@@ -74,6 +74,19 @@ public abstract class TestWorld : IDisposable
         return body;
     }
 
+    /// <summary>
+    /// A loose body: a circle of radius 0.5 with its body, at a point.
+    /// </summary>
+    protected static Rigidbody2D Loose(string name, Vector2 at, float mass = 1f)
+    {
+        GameObject go = new GameObject(name);
+        go.transform.position = at;
+        go.AddComponent<CircleCollider2D>().radius = 0.5f;
+        Rigidbody2D body = go.AddComponent<Rigidbody2D>();
+        body.mass = mass;
+        return body;
+    }
+
     protected static Thruster Nozzle(Rigidbody2D block, string name, Vector2 local, KeyCode key, float force = 5f)
         => Add<Thruster>(Child(block.gameObject, name, local), ("thrustKey", key), ("thrustForce", force));
 
