@@ -15,7 +15,7 @@ public class Abyss : MonoBehaviour {
     const float EndAfter = 4f;                      // seconds from clearing the edge to the end
     const float Thickness = 0.55f;                  // border strip width
     const int BorderSortingOrder = -10;             // behind the regular play sprites
-    const string RingShaderName = "Universal Render Pipeline/2D/Sprite-Unlit-Default";
+    const string BorderShaderName = "Universal Render Pipeline/2D/Sprite-Unlit-Default";
     const string FontResource = "Fonts & Materials/Tektur SDF";
     const float FontSize = 28f;
 
@@ -265,11 +265,11 @@ public class Abyss : MonoBehaviour {
         if (sharedMaterial != null)
             return sharedMaterial;
 
-        var shader = Shader.Find(RingShaderName);
+        var shader = Shader.Find(BorderShaderName);
         if (shader == null) {
             if (!warnedShader) {
                 warnedShader = true;
-                Debug.LogWarning("Abyss border is missing shader " + RingShaderName + ".");
+                Debug.LogWarning("Abyss border is missing shader " + BorderShaderName + ".");
             }
             return null;
         }

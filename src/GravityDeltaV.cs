@@ -106,8 +106,8 @@ public class GravityDeltaV : MonoBehaviour
             return;
         }
         pipShown = true;
-        GameObject caption = new GameObject("[HUD] " + name + " gravity pip");
-        pip = caption.AddComponent<TrackingPip>();
+        GameObject pipObject = new GameObject("[HUD] " + name + " gravity pip");
+        pip = pipObject.AddComponent<TrackingPip>();
         // Without an explicit source the pip reads this body's own DeltaV, read fresh each time
         // the pip asks.
         System.Func<Vector2> reading = source ?? (() => DeltaV);

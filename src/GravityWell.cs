@@ -908,13 +908,13 @@ public class GravityWell : MonoBehaviour
 
         /// The label sits just outside the ring; when that spot is too close to the screen
         /// edge, it moves just inside the ring instead.
-        Vector2 onPatch = center + dir * radius + dir * gap;
+        Vector2 outsideSpot = center + dir * radius + dir * gap;
         // The inside spot is kept at least 0.05 from the center, even on a ring smaller than the
         // gap.
-        Vector2 onDash = center + dir * Mathf.Max(0.05f, radius - gap);
+        Vector2 insideSpot = center + dir * Mathf.Max(0.05f, radius - gap);
 
-        bool patchShows = RingEdge.Inside(onPatch, left + inset, right - inset, bottom + inset, top - inset);
-        Vector2 pos = patchShows ? onPatch : onDash;
+        bool outsideShows = RingEdge.Inside(outsideSpot, left + inset, right - inset, bottom + inset, top - inset);
+        Vector2 pos = outsideShows ? outsideSpot : insideSpot;
 
         label.enabled = true;
         label.fontSize = balance.FontSize;

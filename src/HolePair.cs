@@ -96,13 +96,13 @@ public class HolePair : MonoBehaviour
         // Uniform circular motion from the first step.
         float innerAccel = well.AccelerationAt(innerRadius);
         float outerAccel = well.AccelerationAt(outerRadius);
-        // Despite the names, this is the sum of m·r, and torque is the sum of m·a. Their ratio is
+        // The first sum is of m·r, the second of m·a. Their ratio is
         // the ω² at which the pair's summed centripetal need equals its summed pull, so the joint
         // shares the difference between the two suits.
-        float angularMomentum = innerBodyRb.mass * innerRadius + outerBodyRb.mass * outerRadius;
-        float torque = innerBodyRb.mass * innerAccel + outerBodyRb.mass * outerAccel;
+        float massRadiusSum = innerBodyRb.mass * innerRadius + outerBodyRb.mass * outerRadius;
+        float massPullSum = innerBodyRb.mass * innerAccel + outerBodyRb.mass * outerAccel;
         // With zero masses ω is 0 and the suits start at rest.
-        omegaSq = angularMomentum > 0.0001f ? torque / angularMomentum : 0f;
+        omegaSq = massRadiusSum > 0.0001f ? massPullSum / massRadiusSum : 0f;
 
         float omega = Mathf.Sqrt(Mathf.Max(0f, omegaSq));
         // Counterclockwise tangent. Both speeds use the same ω, so the rope starts neither

@@ -33,7 +33,7 @@ public class ImportantRing : MonoBehaviour
 	[SerializeField] private int labelSortingOrder = 60;
 	[SerializeField] private int pipSortingOrder = 100;
 	private const float LabelPad = 0.8f;
-	private const float HideBelow = 0.05f;
+	private const float MinInsideDistance = 0.05f;
 
 	// Placement of the pip sprite's arc relative to its own centre, in sprite units.
 	private const float SpriteArcRadius = 1.2454f;
@@ -162,12 +162,11 @@ public class ImportantRing : MonoBehaviour
 			ringRenderer.enabled = sheet != null;
 			if (sheet != null)
 			{
-				float strokeR = strokeCenterRadius > 0.0001f ? strokeCenterRadius : 2.9106f;
 				ringRenderer.transform.localPosition = Vector3.zero;
 				ringRenderer.transform.localRotation = Quaternion.identity;
 				// Scales the sprite so its stroke centreline lands on the radius; with the default
 				// 2.9106 and a radius of 3, the scale is about 1.031.
-				ringRenderer.transform.localScale = Vector3.one * (drawRadius / strokeR);
+				ringRenderer.transform.localScale = Vector3.one * (drawRadius / StrokeCenterRadius);
 				ringRenderer.sprite = sheet;
 				ringRenderer.color = DrawColor;
 				ringRenderer.sortingOrder = ringSortingOrder;
@@ -196,15 +195,15 @@ public class ImportantRing : MonoBehaviour
 			return;
 		}
 
-		float step = HudScale.Factor;
+		float hudScale = HudScale.Factor;
 		// Safe to divide: moving is only true when the speed is at least 0.05.
 		Vector2 normal = velocity / velocity.magnitude;
 		// Minus 90° because the pip sprite points along its local up, not its right.
 		float roll = Mathf.Atan2(normal.y, normal.x) * Mathf.Rad2Deg - 90f;
 
-		// Moves the scaled sprite so its arc, not its centre, meets the ring. At step 1 and a
+		// Moves the scaled sprite so its arc, not its centre, meets the ring. At HUD scale 1 and a
 		// radius of 3: 1.3667 + (3 − 1.2454) ≈ 3.121.
-		float arcRadius = SpriteArcCenterOffset * step + (drawRadius - SpriteArcRadius * step);
+		float arcRadius = SpriteArcCenterOffset * hudScale + (drawRadius - SpriteArcRadius * hudScale);
 
 		pipRenderer.enabled = true;
 		pipRenderer.sprite = sprite;
@@ -212,7 +211,7 @@ public class ImportantRing : MonoBehaviour
 		pipRenderer.sortingOrder = pipSortingOrder;
 		pipRenderer.transform.localPosition = normal * arcRadius;
 		pipRenderer.transform.localRotation = Quaternion.Euler(0f, 0f, roll);
-		pipRenderer.transform.localScale = Vector3.one * step;
+		pipRenderer.transform.localScale = Vector3.one * hudScale;
 
 		if (speed == null)
 			return;
@@ -220,9 +219,9 @@ public class ImportantRing : MonoBehaviour
 		speed.fontSize = fontSize;
 		speed.color = DrawColor;
 		speed.sortingOrder = pipSortingOrder;
-		speed.transform.localPosition = normal * (drawRadius + SpeedGap * step);
+		speed.transform.localPosition = normal * (drawRadius + SpeedGap * hudScale);
 		speed.transform.localRotation = Quaternion.identity;
-		speed.transform.localScale = Vector3.one * step;
+		speed.transform.localScale = Vector3.one * hudScale;
 
 		string text = WorldScale.FormatSpeed(velocity.magnitude);
 		// The text is reassigned only on change, so TextMeshPro does not rebuild its mesh every
@@ -297,12 +296,12 @@ public class ImportantRing : MonoBehaviour
 			direction = fromHit / fromHitMagnitude;
 		}
 
-		float step = HudScale.Factor;
-		float outerGap = labelGap * step;
-		float padding = LabelPad * step;
+		float hudScale = HudScale.Factor;
+		float outerGap = labelGap * hudScale;
+		float padding = LabelPad * hudScale;
 		Vector2 outside = center + direction * (drawRadius + outerGap);
 		Vector2 inside = center + direction *
-			Mathf.Max(HideBelow, drawRadius - outerGap);
+			Mathf.Max(MinInsideDistance, drawRadius - outerGap);
 		// Outside is preferred; inside is used only when the padded view would clip the words.
 		Vector2 anchor = RingEdge.Inside(outside,
 			left + padding, right - padding, bottom + padding, top - padding)
@@ -318,7 +317,7 @@ public class ImportantRing : MonoBehaviour
 		label.transform.localPosition = new Vector3(
 			anchor.x - center.x, anchor.y - center.y, 0f);
 		label.transform.localRotation = Quaternion.identity;
-		label.transform.localScale = Vector3.one * step;
+		label.transform.localScale = Vector3.one * hudScale;
 		if (title != labelText)
 		{
 			label.text = title;

@@ -129,9 +129,9 @@ public class InfiniteBackground : MonoBehaviour
         //world drift in repeats, with the current repeat held at the view's center; at
         //parallaxFactor 1 fixed artwork stays fixed in world space, so it scrolls past at
         //whatever speed the reference moves, while values under 1 trail behind a gentler star field
-        Vector2 repeat = new Vector2(camPos.x / tileSizeWorldUnits.x * parallaxFactor, camPos.y / tileSizeWorldUnits.y * parallaxFactor);
+        Vector2 drift = new Vector2(camPos.x / tileSizeWorldUnits.x * parallaxFactor, camPos.y / tileSizeWorldUnits.y * parallaxFactor);
         // Subtracting half the repeat count centers the texture, so the camera's world position
         // maps to the middle of the quad.
-        mat.mainTextureOffset = repeat - repeats * 0.5f;
+        mat.mainTextureOffset = drift - repeats * 0.5f;
     }
 }

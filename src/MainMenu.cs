@@ -138,9 +138,9 @@ public class MainMenu : MonoBehaviour
         TextMeshProUGUI volumeLabel = AddLabel(container, font, "Громкость", Color.white);
         if (volumeLabel != null)
         {
-            LayoutElement label = volumeLabel.gameObject.AddComponent<LayoutElement>();
-            label.preferredWidth = ContentWidth;
-            label.preferredHeight = LabelHeight;
+            LayoutElement labelLayout = volumeLabel.gameObject.AddComponent<LayoutElement>();
+            labelLayout.preferredWidth = ContentWidth;
+            labelLayout.preferredHeight = LabelHeight;
         }
         BuildSlider(container, track, handle, trackHeight, handleWidth, handleHeight, rowHeight, volume);
         BuildStart(container, button, font, startHeight);
