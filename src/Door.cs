@@ -84,7 +84,7 @@ public class Door : MonoBehaviour
 
         // The slab in its open resting place, so the editor shows where it ends up.
         Collider2D collider = GetComponent<Collider2D>();
-        Vector3 size = collider != null ? (Vector3)collider.bounds.size : Vector3.one * 0.4f;
+        Vector3 size = collider != null ? collider.bounds.size : Vector3.one * 0.4f;
         Gizmos.DrawWireCube(openPos, size);
     }
 }

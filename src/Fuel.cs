@@ -108,8 +108,8 @@ public class Fuel : MonoBehaviour
                 continue;
 
             // Each engine's burn in delta-V is force over mass times the step, then multiplied by
-            // the fixed factor and WorldScale.MissionTime.
-            deltaV += thruster.Force * thruster.Level / mass * step * 10.87f * WorldScale.MissionTime;
+            // WorldScale.MetersPerUnit and WorldScale.MissionTime.
+            deltaV += thruster.Force * thruster.Level / mass * step * WorldScale.MetersPerUnit * WorldScale.MissionTime;
         }
 
         if(deltaV <= 0f)

@@ -188,7 +188,7 @@ public class RubbishRun : MonoBehaviour
 
     private static float LaunchUnitsPerSecond()
     {
-        return LaunchMetersPerSecond / (10.87f * WorldScale.MissionTime);
+        return LaunchMetersPerSecond / (WorldScale.MetersPerUnit * WorldScale.MissionTime);
     }
 
     private void AdvanceDome()

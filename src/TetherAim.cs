@@ -83,7 +83,7 @@ public class TetherAim : MonoBehaviour
         SetLetter("Q");
         // Half of KeySize (0.85 / 2 = 0.425), so the key's lower edge sits KeyPad above the given
         // top point.
-        PlaceKeyAt(top.x, top.y + KeyPad + 0.425f, top.z);   // half of KeySize
+        PlaceKeyAt(top.x, top.y + KeyPad + KeySize / 2f, top.z);
     }
 
     /// World bounds of the rendered key: what arming clicks land on.
@@ -111,7 +111,7 @@ public class TetherAim : MonoBehaviour
         if (keyRoot == null || frameRenderer == null) { return; }
         // Centres the key one KeyPad plus half a key below the ring's lowest world edge, so
         // ringRenderer must already be scaled before this runs.
-        float y = ringRenderer.bounds.min.y - KeyPad - 0.425f;
+        float y = ringRenderer.bounds.min.y - KeyPad - KeySize / 2f;
         Vector3 at = transform.position;
         PlaceKeyAt(at.x, y, at.z);
     }
