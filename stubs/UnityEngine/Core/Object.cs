@@ -56,7 +56,7 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public static implicit operator bool(Object o) => !IsNull(o);
 
-        /// <summary>Marks the object gone; engine objects free what they hold in OnDestroyed.</summary>
+        /// <summary>Marks the object gone; engine objects free what they hold in their DestroyNow override.</summary>
         internal virtual void DestroyNow()
         {
             destroyed = true;
