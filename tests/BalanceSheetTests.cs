@@ -3,7 +3,7 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// Job 14: the balance sheet's rows are found by id, the first wins, a duplicate warns once, and a
+/// The balance sheet's rows are found by id, the first wins, a duplicate warns once, and a
 /// missing sheet is logged once.
 /// </summary>
 public class BalanceSheetTests : TestWorld

@@ -2,7 +2,7 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// Job 6, the key latch: FlightKeys is fed by the Bootstrapper's OnGUI from the host's input events.
+/// The key latch: FlightKeys is fed by the Bootstrapper's OnGUI from the host's input events.
 /// </summary>
 public class FlightKeysTests : TestWorld
 {

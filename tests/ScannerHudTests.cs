@@ -4,7 +4,7 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// Job 17: the scan key toggles the beam, the locked contact fills and enters the scan log once,
+/// The scan key toggles the beam, the locked contact fills and enters the scan log once,
 /// and the scan HUD shows the newest entry.
 /// </summary>
 public class ScannerHudTests : TestWorld

@@ -8,10 +8,10 @@ using UnityEngine.UI;
 using Xunit;
 
 /// <summary>
-/// Jobs 15 and 27 to 31: the background, the spawner, the door, the spin, the plumes and the
+/// The background, the spawner, the door, the spin, the plumes and the
 /// trigger zone.
 /// </summary>
-public class PropsJobTests : TestWorld
+public class PropsTests : TestWorld
 {
     /// <summary>A prefab: a collider on a dynamic body, with a kinematic body under it.</summary>
     static GameObject Rock(string name = "Rock")
@@ -45,7 +45,7 @@ public class PropsJobTests : TestWorld
     }
 
     [Fact]
-    public void Job27_ASpawnerLaunchesARockAheadOnItsTimerItsKeyAndAClickNotOverTheUi()
+    public void ASpawnerLaunchesARockAheadOnItsTimerItsKeyAndAClickNotOverTheUi()
     {
         GameObject rock = Rock();
         Image cover = null;
@@ -169,7 +169,7 @@ public class PropsJobTests : TestWorld
     }
 
     [Fact]
-    public void Job28_ADoorSlidesToItsOffsetOverItsDurationOnceAndZeroDurationSnaps()
+    public void ADoorSlidesToItsOffsetOverItsDurationOnceAndZeroDurationSnaps()
     {
         Door Slab(string name, Vector2 at, float duration) => Placed(name, at, go =>
         {
@@ -208,7 +208,7 @@ public class PropsJobTests : TestWorld
         }).GetComponent<Rigidbody2D>();
 
     [Fact]
-    public void Job29_ImpulseKeepsABodyTurningRightAtItsRateUntilStop()
+    public void ImpulseKeepsABodyTurningRightAtItsRateUntilStop()
     {
         Rigidbody2D body = Spinner("Wheel", RigidbodyType2D.Dynamic, RigidbodyConstraints2D.None, ("speed", 90f));
         Spin spin = body.GetComponent<Spin>();
@@ -254,7 +254,7 @@ public class PropsJobTests : TestWorld
     }
 
     [Fact]
-    public void Job30_AThrustersFlamePlaysWhileItFiresAndStopsAfter()
+    public void AThrustersFlamePlaysWhileItFiresAndStopsAfter()
     {
         Boot();
         Transform ship = ShipRig.Controlled.transform;
@@ -299,7 +299,7 @@ public class PropsJobTests : TestWorld
     }
 
     [Fact]
-    public void Job31_ATriggerZoneOpensADoorWhenTheSteeredShipEntersAndMarksWhenItsLastColliderLeaves()
+    public void ATriggerZoneOpensADoorWhenTheSteeredShipEntersAndMarksWhenItsLastColliderLeaves()
     {
         Door door = null;
         Boot(() =>
@@ -377,7 +377,7 @@ public class PropsJobTests : TestWorld
     }
 
     [Fact]
-    public void Job15_TheBackgroundCoversTheCameraViewAndItsTextureSlidesWithTheCamera()
+    public void TheBackgroundCoversTheCameraViewAndItsTextureSlidesWithTheCamera()
     {
         MeshRenderer quad = null;
         Boot(() =>

@@ -4,13 +4,13 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// Jobs 32 to 36: civilian traffic, the sputnik's parking orbit, the orbit keeper, the hole pair
+/// Civilian traffic, the sputnik's parking orbit, the orbit keeper, the hole pair
 /// and the rock belt.
 /// </summary>
-public class OrbitJobTests : TestWorld
+public class OrbitTests : TestWorld
 {
     // The project's 2D physics settings: a space game has no global gravity.
-    public OrbitJobTests() => Physics2D.gravity = Vector2.zero;
+    public OrbitTests() => Physics2D.gravity = Vector2.zero;
 
     /// <summary>A well on the object, its nested balance filled the way the serializer fills it.</summary>
     static GravityWell Well(GameObject go, params (string field, object value)[] balance)
@@ -36,7 +36,7 @@ public class OrbitJobTests : TestWorld
     static Vector2 Radial(Rigidbody2D body, GravityWell well) => (body.worldCenterOfMass - (Vector2)well.transform.position).normalized;
 
     [Fact]
-    public void Job32_CiviliansSpawnAtTheActiveMarkersAndFlyToStopsBeyondTheArrivalRadius()
+    public void CiviliansSpawnAtTheActiveMarkersAndFlyToStopsBeyondTheArrivalRadius()
     {
         BalanceConfig config = ScriptableObject.CreateInstance<BalanceConfig>();
         Host.Set(config, "civArriveRadius", 20f);
@@ -77,7 +77,7 @@ public class OrbitJobTests : TestWorld
     }
 
     [Fact]
-    public void Job33_TheSputnikIsParkedJustOutsideTheInfluenceAtOrbitSpeedAndHeldThereByItsThruster()
+    public void TheSputnikIsParkedJustOutsideTheInfluenceAtOrbitSpeedAndHeldThereByItsThruster()
     {
         GravityWell moon = null;
         Rigidbody2D hull = null, big = null;
@@ -145,7 +145,7 @@ public class OrbitJobTests : TestWorld
     }
 
     [Fact]
-    public void Job34_AnUnsteeredKeeperBurnsBrieflyBackTowardItsAltitudeAndStopsForGoodOnceItsNozzleBreaksOff()
+    public void AnUnsteeredKeeperBurnsBrieflyBackTowardItsAltitudeAndStopsForGoodOnceItsNozzleBreaksOff()
     {
         GravityWell moon = null;
         (OrbitKeep keep, Thruster nozzle, ShipComponent engine) sturdy = default, loose = default;
@@ -228,7 +228,7 @@ public class OrbitJobTests : TestWorld
     }
 
     [Fact]
-    public void Job35_TheHolePairCirclesOnItsRopeAcrossTheEdgeAndScanningOneSuitOpensBothLatches()
+    public void TheHolePairCirclesOnItsRopeAcrossTheEdgeAndScanningOneSuitOpensBothLatches()
     {
         GameObject suit = Host.Prefab("Cosmonaut");
         suit.AddComponent<Rigidbody2D>();
@@ -279,7 +279,7 @@ public class OrbitJobTests : TestWorld
     }
 
     [Fact]
-    public void Job36_TheRockBeltSpawnsSeededRocksOnCircularOrbitsBetweenItsRadii()
+    public void TheRockBeltSpawnsSeededRocksOnCircularOrbitsBetweenItsRadii()
     {
         GameObject rock = Host.Prefab("Rock");
         rock.transform.localScale = new Vector3(1.5f, 1.5f, 1f);

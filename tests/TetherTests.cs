@@ -3,13 +3,13 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// Job 16: the grapple on the booted ship, driven by the player's keys, clicks and wheel.
+/// The grapple on the booted ship, driven by the player's keys, clicks and wheel.
 /// BootConfig.json leaves the tether at its defaults: range 22, half angle 50, three ropes,
 /// head 40 u/s, reel 8 u/s, catch 0.75. The grapple sits on "2a_body_upper 1", at (0, 0.6).
 /// </summary>
-public class TetherJobTests : TestWorld
+public class TetherTests : TestWorld
 {
-    public TetherJobTests()
+    public TetherTests()
     {
         Physics2D.gravity = Vector2.zero;
     }
@@ -33,7 +33,7 @@ public class TetherJobTests : TestWorld
     static DistanceJoint2D Rope(BootContext ctx) => ctx.Ship.GetComponentInChildren<DistanceJoint2D>();
 
     [Fact]
-    public void Job16_EFiresTheHeadOutARopeHoldsTheTargetTheWheelPaysOutAndTheReleaseKeyLetsGo()
+    public void EFiresTheHeadOutARopeHoldsTheTargetTheWheelPaysOutAndTheReleaseKeyLetsGo()
     {
         TetherPoint rock = null;
         BootContext ctx = Boot(() => rock = Point("Rock", new Vector2(0f, 6f)));

@@ -5,10 +5,10 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// Jobs 22 to 24: the deleter swallows bodies, the abyss ends a flight that leaves the play area,
+/// The deleter swallows bodies, the abyss ends a flight that leaves the play area,
 /// and threats get a red ring.
 /// </summary>
-public class HazardJobTests : TestWorld
+public class HazardTests : TestWorld
 {
     static Deleter Hole(Vector2 at, params (string field, object value)[] fields)
     {
@@ -24,7 +24,7 @@ public class HazardJobTests : TestWorld
         => Row<BalanceConfig.FieldBalance>(("id", id), ("hasDeleter", hole), ("deleteRadius", radius));
 
     [Fact]
-    public void Job22_ABodyCrossingTheHoleIsSeveredUnjoinedAnnouncedAndRemoved()
+    public void ABodyCrossingTheHoleIsSeveredUnjoinedAnnouncedAndRemoved()
     {
         Joint2D own = null, tow = null;
         Rigidbody2D tug = null, kinematic = null, underneath = null;
@@ -64,7 +64,7 @@ public class HazardJobTests : TestWorld
     }
 
     [Fact]
-    public void Job22_TheSheetSetsOrTurnsOffTheHoleAndCrewOnlyTakesOnlyCrewAndRubbish()
+    public void TheSheetSetsOrTurnsOffTheHoleAndCrewOnlyTakesOnlyCrewAndRubbish()
     {
         BalanceConfig sheet = ScriptableObject.CreateInstance<BalanceConfig>();
         Host.Set(sheet, "fields", new[] { FieldRow("pit", true, 2.5f), FieldRow("shut", false, 2.5f) });
@@ -104,7 +104,7 @@ public class HazardJobTests : TestWorld
     static TextMeshProUGUI ClosingLine() => Object.FindObjectsOfType<TextMeshProUGUI>().SingleOrDefault(t => t.text.Contains("abyss"));
 
     [Fact]
-    public void Job23_FlyingOutOfThePlayAreaHoldsTheCameraAndEndsOnceTheShipIsOutOfView()
+    public void FlyingOutOfThePlayAreaHoldsTheCameraAndEndsOnceTheShipIsOutOfView()
     {
         // The ship spawns inside the first area and outside the second, which must not set it off.
         Boot(() => { Area(Vector2.zero); Area(new Vector2(0f, -40f)); });
@@ -130,7 +130,7 @@ public class HazardJobTests : TestWorld
     }
 
     [Fact]
-    public void Job23_AShipDriftingOutSlowlyEndsTheFlightFourSecondsAfterLeaving()
+    public void AShipDriftingOutSlowlyEndsTheFlightFourSecondsAfterLeaving()
     {
         Boot(() => Area(Vector2.zero));
         Transform anchor = Bootstrapper.Context.Ship.CameraAnchor;
@@ -150,7 +150,7 @@ public class HazardJobTests : TestWorld
     static Rigidbody2D Threatened(Rigidbody2D body) => body.GetComponent<ImportantRing>() is ImportantRing ring && ring.Threat ? body : null;
 
     [Fact]
-    public void Job24_AFastBodyOnCourseGetsARedRingThatClearsWhenItTurnsAwayOrSlows()
+    public void AFastBodyOnCourseGetsARedRingThatClearsWhenItTurnsAwayOrSlows()
     {
         Rigidbody2D rock = null, wide = null;
         Boot(() =>
@@ -182,7 +182,7 @@ public class HazardJobTests : TestWorld
     }
 
     [Fact]
-    public void Job24_AnotherShipIsOneVesselWithOneRingOverItsWholeHull()
+    public void AnotherShipIsOneVesselWithOneRingOverItsWholeHull()
     {
         Boot();
         ShipRig other = Object.Instantiate(Bootstrapper.Context.Config.ShipPrefab, new Vector3(-20f, 0f, 0f), Quaternion.identity);

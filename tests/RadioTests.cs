@@ -4,10 +4,10 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// Job 18: radio cues fire on their events, once a session when told; the speaker holds lines
+/// Radio cues fire on their events, once a session when told; the speaker holds lines
 /// until the menu's Start, bakes a radio copy of each clip and plays the lines in turn.
 /// </summary>
-public class RadioJobTests : TestWorld
+public class RadioTests : TestWorld
 {
     const int Rate = 8000, Lead = 560, Tail = 800;   // the key-up lead and squelch tail at 8 kHz
 

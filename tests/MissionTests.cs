@@ -5,10 +5,10 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// Job 19: RubbishRun walks the guide through its stages as the player tethers, scans and brings
+/// RubbishRun walks the guide through its stages as the player tethers, scans and brings
 /// bodies to the hole.
 /// </summary>
-public class MissionJobTests : TestWorld
+public class MissionTests : TestWorld
 {
     static readonly string[] Voices =
     {

@@ -5,9 +5,9 @@ using UnityEngine.UI;
 using Xunit;
 
 /// <summary>
-/// Jobs 1 to 5: the boot sequence, runtime settings, music, the ship's spawn and the main menu.
+/// The boot sequence, runtime settings, music, the ship's spawn and the main menu.
 /// </summary>
-public class BootJobTests : TestWorld
+public class BootTests : TestWorld
 {
     static readonly string[] Steps = { "Runtime", "Music", "World", "Ship", "Camera", "HUD", "Respawn", "Menu" };
 
@@ -24,7 +24,7 @@ public class BootJobTests : TestWorld
     static Slider VolumeSlider() => UnityEngine.Object.FindObjectOfType<MainMenu>().GetComponentInChildren<Slider>();
 
     [Fact]
-    public void Job1_TheEightStepsRunInOrderAndAFailingStepHaltsAndStartsTheGame()
+    public void TheEightStepsRunInOrderAndAFailingStepHaltsAndStartsTheGame()
     {
         Boot(start: false);
         int[] at = Steps.Select((step, i) => Logs.FindIndex(l => l.StartsWith($"[Log] [Boot] {i + 1:00} {step}"))).ToArray();
@@ -47,7 +47,7 @@ public class BootJobTests : TestWorld
     }
 
     [Fact]
-    public void Job2_RuntimeSettingsAreCopiedAndTheFpsOverlayIsDrawn()
+    public void RuntimeSettingsAreCopiedAndTheFpsOverlayIsDrawn()
     {
         Config(("vSyncCount", 1), ("targetFrameRate", 30), ("fixedTimestep", 0.02f), ("maximumDeltaTime", 0.1f));
         Boot();
@@ -59,7 +59,7 @@ public class BootJobTests : TestWorld
     }
 
     [Fact]
-    public void Job3_TheMusicLoopsOnTheBootRootAndAMissingClipIsLogged()
+    public void TheMusicLoopsOnTheBootRootAndAMissingClipIsLogged()
     {
         BootContext ctx = Boot();
         AudioSource music = ctx.Root.GetComponent<AudioSource>();
@@ -79,7 +79,7 @@ public class BootJobTests : TestWorld
     }
 
     [Fact]
-    public void Job4_TheShipAppearsAtTheSpawnAtRestOrInOrbitAndElseAtTheFallback()
+    public void TheShipAppearsAtTheSpawnAtRestOrInOrbitAndElseAtTheFallback()
     {
         BootContext ctx = Boot(() =>
         {
@@ -118,7 +118,7 @@ public class BootJobTests : TestWorld
     }
 
     [Fact]
-    public void Job5_TheMenuOpensFrozenAtTheSavedVolumeSavesADragAndStartsTheGame()
+    public void TheMenuOpensFrozenAtTheSavedVolumeSavesADragAndStartsTheGame()
     {
         PlayerPrefs.SetFloat("MasterVolume", 0.3f);
         Boot(start: false);
@@ -153,7 +153,7 @@ public class BootJobTests : TestWorld
     }
 
     [Fact]
-    public void Job5_MissingMenuArtStartsTheGameUnfrozenWithAWarning()
+    public void MissingMenuArtStartsTheGameUnfrozenWithAWarning()
     {
         Host.AddAsset("UI/Panels/PanelLarge", null);
         Boot(start: false);

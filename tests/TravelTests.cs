@@ -5,12 +5,12 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// Jobs 20 and 21: the transfer gate's route list takes the ship to another scene with its
+/// The transfer gate's route list takes the ship to another scene with its
 /// carried Δv, and ShipRespawn swaps in a new ship that the HUD follows.
 /// </summary>
-public class TravelJobTests : TestWorld
+public class TravelTests : TestWorld
 {
-    public TravelJobTests()
+    public TravelTests()
     {
         // The project's 2D physics settings: a space game has no global gravity.
         Physics2D.gravity = Vector2.zero;
@@ -57,7 +57,7 @@ public class TravelJobTests : TestWorld
     }
 
     [Fact]
-    public void Job20_LeavingTheWellOpensTheRoutesAndADigitCarriesTheRestToTheRoutesScene()
+    public void LeavingTheWellOpensTheRoutesAndADigitCarriesTheRestToTheRoutesScene()
     {
         BootContext context = BootAtGate(("Луна", "Moon", 1000f));
         ShipRig first = context.Ship;
@@ -85,7 +85,7 @@ public class TravelJobTests : TestWorld
     }
 
     [Fact]
-    public void Job20_AnUnpaidRouteOrOneWithNoSceneStaysAndEscClosesAndUnfreezes()
+    public void AnUnpaidRouteOrOneWithNoSceneStaysAndEscClosesAndUnfreezes()
     {
         BootContext context = BootAtGate(("Марс", "Moon", 99999f), ("Станция", "", 20f));
         ShipRig first = context.Ship;
@@ -111,7 +111,7 @@ public class TravelJobTests : TestWorld
     }
 
     [Fact]
-    public void Job20_LoadBeforeBootOrWithNoNameLogsAndLoadsNothing()
+    public void LoadBeforeBootOrWithNoNameLogsAndLoadsNothing()
     {
         Host.AddScene("Moon", () => new GameObject("Moon marker"));
         Bootstrapper.Load("Moon");
@@ -127,7 +127,7 @@ public class TravelJobTests : TestWorld
     }
 
     [Fact]
-    public void Job21_RestartLaunchesANewShipAtTheSpawnAndPointsTheHudAndGrappleAtIt()
+    public void RestartLaunchesANewShipAtTheSpawnAndPointsTheHudAndGrappleAtIt()
     {
         // The spawn sits right of a body, so the ship starts on an orbit; a crate lies ahead of it.
         BootContext context = Boot(() =>

@@ -7,10 +7,10 @@ using Xunit;
 using Object = UnityEngine.Object;
 
 /// <summary>
-/// Jobs 6 to 10: flight controls, fuel, thrust levers, ship assembly and the camera, from the boot
+/// Flight controls, fuel, thrust levers, ship assembly and the camera, from the boot
 /// with the player's keys and levers.
 /// </summary>
-public class FlightJobTests : TestWorld
+public class FlightTests : TestWorld
 {
     /// <summary>
     /// TestWorld's boot, with the ship prefab as these scenes hold it: ShipPhysics on each block,
@@ -59,7 +59,7 @@ public class FlightJobTests : TestWorld
     static string Plate(string caption) => GameObject.Find(caption).transform.Find("Value/Text").GetComponent<TextMeshProUGUI>().text;
 
     [Fact]
-    public void Job6_AHeldKeyFiresItsThrusterOnTheSteeredShipOnlyAndSpinIsDamped()
+    public void AHeldKeyFiresItsThrusterOnTheSteeredShipOnlyAndSpinIsDamped()
     {
         ShipRig ship = Fly().Ship;
         Thruster main = Jet(ship, "MainThruster"), left = Jet(ship, "LeftThruster");
@@ -89,7 +89,7 @@ public class FlightJobTests : TestWorld
     }
 
     [Fact]
-    public void Job7_BurnsSpendDeltaVAgainstTheMassUntilThePartialLastStepAndABarrelRefills()
+    public void BurnsSpendDeltaVAgainstTheMassUntilThePartialLastStepAndABarrelRefills()
     {
         Sheet("startingDeltaV", 30f);
         BootContext ctx = Fly(scene: () => new GameObject("Barrel").AddComponent<FuelBarrel>());
@@ -98,7 +98,7 @@ public class FlightJobTests : TestWorld
         TextMeshPro readout = ctx.FuelReadout.GetComponentInChildren<TextMeshPro>();
         float dt = Time.fixedDeltaTime;
         // Force 10 on the hull's mass of 3.5: about 10.59 a step.
-        float step = 10f / 3.5f * dt * 10.87f * WorldScale.MissionTime;
+        float step = 10f / 3.5f * dt * WorldScale.MetersPerUnit * WorldScale.MissionTime;
 
         Host.Press(KeyCode.W);
         Host.Frame(dt);
@@ -143,7 +143,7 @@ public class FlightJobTests : TestWorld
     }
 
     [Fact]
-    public void Job8_TheLeversSetTheirThrustersLevelAndTheMassLeverScalesTheHull()
+    public void TheLeversSetTheirThrustersLevelAndTheMassLeverScalesTheHull()
     {
         BootContext ctx = Fly();
         Thruster main = Jet(ctx.Ship, "MainThruster");
@@ -183,7 +183,7 @@ public class FlightJobTests : TestWorld
     }
 
     [Fact]
-    public void Job9_ABrokenOffOrDestroyedBlockLeavesTheHullWithItsVelocityAndStopsDrawingFuel()
+    public void ABrokenOffOrDestroyedBlockLeavesTheHullWithItsVelocityAndStopsDrawingFuel()
     {
         BootContext ctx = Fly(Breakable);
         ShipAssembly assembly = ctx.Ship.GetComponent<ShipAssembly>();
@@ -264,7 +264,7 @@ public class FlightJobTests : TestWorld
     }
 
     [Fact]
-    public void Job10_TheCameraTrailsAndZoomsOnTheBalanceOfTheFlightsStageHoldsAndPublishesTheHudScale()
+    public void TheCameraTrailsAndZoomsOnTheBalanceOfTheFlightsStageHoldsAndPublishesTheHudScale()
     {
         // A zooming field well with no pull, for the end.
         Sheet("fields", new[]

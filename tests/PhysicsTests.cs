@@ -2,10 +2,10 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// Jobs 13 and 26: gravity wells pull the bodies inside them, and an explosion pushes the bodies
+/// Gravity wells pull the bodies inside them, and an explosion pushes the bodies
 /// around it and goes.
 /// </summary>
-public class PhysicsJobTests : TestWorld
+public class PhysicsTests : TestWorld
 {
     /// <summary>
     /// A well with its nested balance filled the way the serializer fills it, then woken.
@@ -22,7 +22,7 @@ public class PhysicsJobTests : TestWorld
     }
 
     [Fact]
-    public void Job13_WellsPullTheBodiesInsideTowardTheirCentreByTheStrongestPullOncePerStep()
+    public void WellsPullTheBodiesInsideTowardTheirCentreByTheStrongestPullOncePerStep()
     {
         // A field with its authored values: radius 20, 8 at the centre, fading linearly to the rim.
         Well("Anomaly", Vector2.zero);
@@ -52,7 +52,7 @@ public class PhysicsJobTests : TestWorld
     }
 
     [Fact]
-    public void Job26_AnExplosionPushesTheBodiesInItsRadiusWithTheFalloffImpulseAndRemovesItself()
+    public void AnExplosionPushesTheBodiesInItsRadiusWithTheFalloffImpulseAndRemovesItself()
     {
         GameObject prefab = Host.Prefab("Explosion");
         ExplosionEffect effect = prefab.AddComponent<ExplosionEffect>();

@@ -4,10 +4,10 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// Jobs 11, 12, 25 and the drawing part of 13: what the HUD pips, the guide, an important ring and
+/// What the HUD pips, the guide, an important ring and
 /// a gravity well show (renderer and text state).
 /// </summary>
-public class PresentationJobTests : TestWorld
+public class PresentationTests : TestWorld
 {
     /// <summary>An orthographic view of 5 units half-height, looking at a point.</summary>
     static Camera View(Vector2 at)
@@ -23,7 +23,7 @@ public class PresentationJobTests : TestWorld
     static TextMeshPro Label(Component pip) => pip.GetComponentsInChildren<TextMeshPro>(true).Single();
 
     [Fact]
-    public void Job11_APipShowsItsLabelAndValueAtItsRadiusAndHidesBelowItsThreshold()
+    public void APipShowsItsLabelAndValueAtItsRadiusAndHidesBelowItsThreshold()
     {
         GameObject ship = new GameObject("Ship");
         ship.transform.position = new Vector3(5f, 2f, 0f);
@@ -75,7 +75,7 @@ public class PresentationJobTests : TestWorld
     }
 
     [Fact]
-    public void Job12_TwoTargetsOneWaySpreadToTheNextRingAndClearRemovesThePip()
+    public void TwoTargetsOneWaySpreadToTheNextRingAndClearRemovesThePip()
     {
         GameObject ship = new GameObject("Ship");
         Guide guide = new GameObject("[HUD] Guide").AddComponent<Guide>();
@@ -103,7 +103,7 @@ public class PresentationJobTests : TestWorld
     }
 
     [Fact]
-    public void Job25_AnImportantRingDrawsItsRingAtItsRadiusAndItsTitleTowardTheView()
+    public void AnImportantRingDrawsItsRingAtItsRadiusAndItsTitleTowardTheView()
     {
         View(Vector2.zero);
         GameObject buoy = new GameObject("Buoy");
@@ -124,7 +124,7 @@ public class PresentationJobTests : TestWorld
     }
 
     [Fact]
-    public void Job13_AWellDrawsItsTintDashedRingAndEdgeLabelWhileTheRingCrossesTheView()
+    public void AWellDrawsItsTintDashedRingAndEdgeLabelWhileTheRingCrossesTheView()
     {
         GravityWell well = new GameObject("Crater").AddComponent<GravityWell>();
         float radius = well.InfluenceRadius;
